@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Net;
 using NFe.Settings;
+using NFe.Components;
 using System.Windows.Forms;
 using System.Xml;
 using System.IO;

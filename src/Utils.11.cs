@@ -3,11 +3,10 @@ using System.IO;
 using System.Windows.Forms;
 using System.Xml;
 using System.Threading;
-using SyraRio.LorrivexNfesWS;
+using SyraRio.GatNfesWS;
 using System.Xml.Serialization;
 using ICSharpCode.SharpZipLib.Zip;
 using System;
-using Config = NFe.Settings.Settings;
 
 
 namespace SyraRio

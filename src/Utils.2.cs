@@ -156,7 +156,7 @@ namespace SyraRio
                     if (dadosInfoXML.cStat.Equals("132") || dadosInfoXML.cStat.Equals("609"))
                     {
                         ProcessaResultadoConsMDFeNaoEnc(idArq, dadosInfoXML.cStat, dadosInfoXML.xMotivo, "", dadosInfoXML._list_chMDFe);
-                        apagarXml(@".\GatTecnologia//" + getCNPJ() + "//XmlPendente", idArq + "-ped-cons-mdfe-naoenc.xml");
+                        apagarXml(@".\CalteNor//" + getCNPJ() + "//XmlPendente", idArq + "-ped-cons-mdfe-naoenc.xml");
                         apagarXml(emp.PastaXmlRetorno, idArq + "-ret-cons-mdfe-naoenc.xml");
                         return true;
                     }
@@ -171,7 +171,7 @@ namespace SyraRio
 
                     //Todos demais erros
                     ProcessaResultadoConsMDFeNaoEnc(idArq, dadosInfoXML.cStat, dadosInfoXML.xMotivo, "", dadosInfoXML._list_chMDFe);
-                    apagarXml(@".\GatTecnologia//" + getCNPJ() + "//XmlPendente", idArq + "-ped-cons-mdfe-naoenc.xml");
+                    apagarXml(@".\CalteNor//" + getCNPJ() + "//XmlPendente", idArq + "-ped-cons-mdfe-naoenc.xml");
                     apagarXml(emp.PastaXmlRetorno, idArq + "-ret-cons-mdfe-naoenc.xml");
                     return true;
                 }
@@ -181,7 +181,7 @@ namespace SyraRio
                 {
                     var motivo = XMLNFeUtils.getMSGErroXML(emp.PastaXmlRetorno + "\\" + idArq + "-ret-cons-mdfe-naoenc.err");
                     ErroProcessandoConsMDFeNaoEnc(idArq, motivo);
-                    apagarXml(@".\GatTecnologia//" + getCNPJ() + "//XmlPendente", idArq + "-ped-cons-mdfe-naoenc.xml");
+                    apagarXml(@".\CalteNor//" + getCNPJ() + "//XmlPendente", idArq + "-ped-cons-mdfe-naoenc.xml");
                     apagarXml(emp.PastaXmlRetorno, idArq + "-ret-cons-mdfe-naoenc.err");
                     return true;
                 }
@@ -248,7 +248,7 @@ namespace SyraRio
                         }
 
                         ProcessaResultadoConsMDFeEVENT(idArq, dadosInfoXML.cStat, dadosInfoXML.xMotivo, "", xml, "");
-                        apagarXml(@".\GatTecnologia//" + getCNPJ() + "//XmlPendente", idArq + "-ped-eve.xml");
+                        apagarXml(@".\CalteNor//" + getCNPJ() + "//XmlPendente", idArq + "-ped-eve.xml");
                         apagarXml(emp.PastaXmlRetorno, idArq + "-eve.xml");
                         return true;
                     }
@@ -313,7 +313,7 @@ namespace SyraRio
                             }
 
                             ProcessaResultadoConsMDFeEVENT(idArq, cStat, msg, "", xml, "");
-                            apagarXml(@".\GatTecnologia//" + getCNPJ() + "//XmlPendente", idArq + "-ped-eve.xml");
+                            apagarXml(@".\CalteNor//" + getCNPJ() + "//XmlPendente", idArq + "-ped-eve.xml");
                             apagarXml(emp.PastaXmlRetorno, idArq + "-eve.xml");
                             return true;
 
@@ -332,7 +332,7 @@ namespace SyraRio
                         return true;
                     }
 
-                    var xmlsol = XMLNFeUtils.getConteudoArq(@".\GatTecnologia//" + getCNPJ() + "//XmlPendente//" + idArq + "-ped-eve.xml", Encoding.UTF8);
+                    var xmlsol = XMLNFeUtils.getConteudoArq(@".\CalteNor//" + getCNPJ() + "//XmlPendente//" + idArq + "-ped-eve.xml", Encoding.UTF8);
 
                     var exTPEVENTOEX = new Regex(@"(<tpEvento>)(.*?)(</tpEvento>)");
                     var exNSEQEVENTOEX = new Regex(@"(<nSeqEvento>)(.*?)(</nSeqEvento>)");
@@ -345,7 +345,7 @@ namespace SyraRio
                     if (maNSEQEVENTOEX.Success) { nSeqEventoEX = maNSEQEVENTOEX.Groups[2].Value; if (nSeqEventoEX.Length == 1) { nSeqEventoEX = "0" + nSeqEventoEX; } }
                     //Todos demais erros
                     ProcessaResultadoConsMDFeEVENT(idArq, dadosInfoXML.cStat, dadosInfoXML.xMotivo, "", xml, tpEventoEX);
-                    apagarXml(@".\GatTecnologia//" + getCNPJ() + "//XmlPendente", idArq + "-ped-eve.xml");
+                    apagarXml(@".\CalteNor//" + getCNPJ() + "//XmlPendente", idArq + "-ped-eve.xml");
                     apagarXml(emp.PastaXmlRetorno, idArq + "-eve.xml");
                     return true;
                 }
@@ -355,7 +355,7 @@ namespace SyraRio
                 {
                     var motivo = XMLNFeUtils.getMSGErroXML(emp.PastaXmlRetorno + "\\" + idArq + "-eve.err");
                     ErroProcessandoConsNFeEVENT(idArq, motivo);
-                    apagarXml(@".\GatTecnologia//" + getCNPJ() + "//XmlPendente", idArq + "-ped-eve.xml");
+                    apagarXml(@".\CalteNor//" + getCNPJ() + "//XmlPendente", idArq + "-ped-eve.xml");
                     apagarXml(emp.PastaXmlRetorno, idArq + "-eve.err");
                     return true;
                 }
@@ -391,7 +391,7 @@ namespace SyraRio
                             if (!xml.Equals(""))
                             {
                                 ProcessaResultadoDownNFe(chave, dadosInfoXML.cStat, dadosInfoXML.xMotivo, xml);
-                                apagarXml(@".\GatTecnologia//" + getCNPJ() + "//XmlPendente", chave + "-" + numLote + "-nfe-down.xml");
+                                apagarXml(@".\CalteNor//" + getCNPJ() + "//XmlPendente", chave + "-" + numLote + "-nfe-down.xml");
                                 apagarXml(emp.PastaXmlRetorno, numLote + "-dist-dfe.xml");
                                 apagarXml(emp.PastaXmlRetorno + @"\dfe\", numLote + "-" + dadosInfoXML.ultNSU);
                                 Thread.Sleep(60000);
@@ -406,7 +406,7 @@ namespace SyraRio
                                 getXmlDownNFeDestEnviaErp(emp.PastaXmlRetorno + "//dfe", dadosInfoXML.cStat, dadosInfoXML.xMotivo);
 
                                 ErroProcessandoDownNFe(chave, "XML de Download não localizado. Por favor faça uma nova requisição.", "XML de Download não localizado. Por favor faça uma nova requisição em 1 Hora para evitar consumo indevido.");
-                                apagarXml(@".\GatTecnologia//" + getCNPJ() + "//XmlPendente", chave + "-" + numLote + "-nfe-down.xml");
+                                apagarXml(@".\CalteNor//" + getCNPJ() + "//XmlPendente", chave + "-" + numLote + "-nfe-down.xml");
                                 apagarXml(emp.PastaXmlRetorno, numLote + "-dist-dfe.xml");
                                 var xmlRef = getXmlConsNFeDest(emp.PastaXmlRetorno + "\\dfe");
                                 if(!xmlRef.Equals("")) {
@@ -436,14 +436,14 @@ namespace SyraRio
                     else if (dadosInfoXML.cStat.Equals("656"))
                     {
                         ErroProcessandoDownNFe(chave, dadosInfoXML.xMotivo, dadosInfoXML.xMotivo);
-                        apagarXml(@".\GatTecnologia//" + getCNPJ() + "//XmlPendente", chave + "-" + numLote + "-nfe-down.xml");
+                        apagarXml(@".\CalteNor//" + getCNPJ() + "//XmlPendente", chave + "-" + numLote + "-nfe-down.xml");
                         apagarXml(emp.PastaXmlRetorno, numLote + "-dist-dfe.xml");
                         return true;
                     }
                     else if (dadosInfoXML.cStat.Equals("137"))
                     {
                         ErroProcessandoDownNFe(chave, dadosInfoXML.xMotivo, dadosInfoXML.xMotivo);
-                        apagarXml(@".\GatTecnologia//" + getCNPJ() + "//XmlPendente", chave + "-" + numLote + "-nfe-down.xml");
+                        apagarXml(@".\CalteNor//" + getCNPJ() + "//XmlPendente", chave + "-" + numLote + "-nfe-down.xml");
                         apagarXml(emp.PastaXmlRetorno, numLote + "-dist-dfe.xml");
                         return true;
                     }
@@ -457,7 +457,7 @@ namespace SyraRio
                     {
                         var motivo = XMLNFeUtils.getMSGErroXML(emp.PastaXmlRetorno + "\\" + numLote + "-con-dist-dfe.err");
                         ErroProcessandoDownNFe(chave, motivo, "");
-                        apagarXml(@".\GatTecnologia//" + getCNPJ() + "//XmlPendente", chave + "-" + numLote + "-nfe-down.xml");
+                        apagarXml(@".\CalteNor//" + getCNPJ() + "//XmlPendente", chave + "-" + numLote + "-nfe-down.xml");
                         apagarXml(emp.PastaXmlRetorno, numLote + "-con-dist-dfe.err");
                         return true;
                     }
@@ -557,7 +557,7 @@ namespace SyraRio
                         }
 
                         ProcessaResultadoConsNFeDest(idArq, dadosInfoXML.cStat, dadosInfoXML.xMotivo, dadosInfoXML.xml);
-                        apagarXml(@".\GatTecnologia//" + getCNPJ() + "//XmlPendente", idArq + "-con-dist-dfe.xml");
+                        apagarXml(@".\CalteNor//" + getCNPJ() + "//XmlPendente", idArq + "-con-dist-dfe.xml");
                         apagarXml(emp.PastaXmlRetorno, idArq + "-dist-dfe.xml");
                         qtdInteracao = 0;
                         return true;
@@ -585,7 +585,7 @@ namespace SyraRio
                         var xml = XMLNFeUtils.getConteudoArq(emp.PastaXmlRetorno + "\\" + idArq + "-dist-dfe.xml", Encoding.UTF8);
                         ErroProcessandoConsNFeDest(idArq, xml, dadosInfoXML.xMotivo, xml + "@", "");
                         apagarXml(emp.PastaXmlRetorno, idArq + "-dist-dfe.xml");
-                        apagarXml(@".\GatTecnologia//" + getCNPJ() + "//XmlPendente", idArq + "-con-dist-dfe.xml");
+                        apagarXml(@".\CalteNor//" + getCNPJ() + "//XmlPendente", idArq + "-con-dist-dfe.xml");
                         apagarXml(emp.PastaXmlRetorno, idArq + "-con-dist-dfe.err");
                         qtdInteracao = 0;
                         return true;
@@ -598,7 +598,7 @@ namespace SyraRio
                     
                    
 
-                    var xmlTemp = XMLNFeUtils.getConteudoArq(@".\GatTecnologia//" + getCNPJ() + "//XmlPendente//" + idArq + "-con-dist-dfe.xml", Encoding.UTF8);
+                    var xmlTemp = XMLNFeUtils.getConteudoArq(@".\CalteNor//" + getCNPJ() + "//XmlPendente//" + idArq + "-con-dist-dfe.xml", Encoding.UTF8);
 
                     var exULTNSU = new Regex("(.*?<ultNSU>)(.*?)(</ultNSU>)(.*)");
 
@@ -621,8 +621,8 @@ namespace SyraRio
                     StreamWriter sw = null;
                     try
                     {
-                        apagarXml(@".\GatTecnologia//" + getCNPJ() + "//XmlPendente", idArq + "-con-dist-dfe.xml");
-                        sw = File.CreateText(@".\GatTecnologia//" + getCNPJ() + "//XmlPendente//" + idArq + "-con-dist-dfe.xml");
+                        apagarXml(@".\CalteNor//" + getCNPJ() + "//XmlPendente", idArq + "-con-dist-dfe.xml");
+                        sw = File.CreateText(@".\CalteNor//" + getCNPJ() + "//XmlPendente//" + idArq + "-con-dist-dfe.xml");
                         sw.Write(xmlAtualizado);
                         sw.Close();
                         apagarXml(emp.PastaXmlRetorno, idArq + "-dist-dfe.xml");
@@ -651,7 +651,7 @@ namespace SyraRio
                 {
                     var motivo = XMLNFeUtils.getMSGErroXML(emp.PastaXmlRetorno + @"\" + idArq + @"-con-dist-dfe.err");
                     ErroProcessandoConsNFeDest(idArq, motivo, motivo, "", "");
-                    apagarXml(@".\GatTecnologia//" + getCNPJ() + @"//XmlPendente", idArq + "-con-dist-dfe.xml");
+                    apagarXml(@".\CalteNor//" + getCNPJ() + @"//XmlPendente", idArq + "-con-dist-dfe.xml");
                     apagarXml(emp.PastaXmlRetorno, idArq + "-con-dist-dfe.err");
                     return true;
                 }
@@ -689,7 +689,7 @@ namespace SyraRio
                         var xml2 = ""; //Não tratar pra não pegar o lixo retornado para o CDATA
                         
                         ProcessaResultadoManif(idArqManif,cStat2,xMotivo2,xml2);
-                        apagarXml(@".\GatTecnologia//" + getCNPJ() + "//XmlPendente", idArqManif + @"-env-manif.xml");
+                        apagarXml(@".\CalteNor//" + getCNPJ() + "//XmlPendente", idArqManif + @"-env-manif.xml");
                         apagarXml(emp.PastaXmlRetorno, idArqManif + @"-ret-env-manif.xml");
 
                         return true;
@@ -710,7 +710,7 @@ namespace SyraRio
                 {
                     var motivo = XMLNFeUtils.getMSGErroXML(emp.PastaXmlRetorno + @"\" + idArqManif + @"-ret-env-manif.err");
                     ErroProcessandoManif(idArqManif, motivo,"");
-                    apagarXml(@".\GatTecnologia//" + getCNPJ() + @"//XmlPendente", idArqManif + @"-env-manif.xml");
+                    apagarXml(@".\CalteNor//" + getCNPJ() + @"//XmlPendente", idArqManif + @"-env-manif.xml");
                     apagarXml(emp.PastaXmlRetorno, idArqManif + @"-ret-env-manif.err");
                     return true;
                 }

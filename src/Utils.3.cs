@@ -381,7 +381,7 @@ public static partial class Utils
 					codComplementarSalvarRetorno = "16";
 					strXmlRetorno = "Xml de Cancelamento retornado com sucesso.";
 					pasta = emp.PastaXmlEnviado + @"\" + PastaEnviados.Autorizados.ToString() + @"\" + emp.DiretorioSalvarComo.ToString(dataRecbto_Cancelado_Atual);
-					string[] Files = listNomeArq(pasta);
+					string[] Files = listNomeArq(pasta).ToArray();
 					foreach (string File in Files)
 					{
 						if (Regex.Match(File, "^" + idArq + ".*?-procEventoNFe.xml$", RegexOptions.IgnoreCase).Success)

@@ -16,7 +16,7 @@ namespace SyraRio
             {
                 //idCliente, cStat, xMotivo, cStatCTe, xMotivoNfe, numeroProtocoloCTe, msgErro, inforComplementares, digVal
                 SyraRio.Utils.ProcessaResultadoNFe(idArq, "14", @"Sefaz com lentidão. Aguarde 5 minutos para enviar a nota novamente. Senão a SEFAZ pode bloquear por consumo indevido.", "", "", "", "", "", "");
-                SyraRio.Utils.apagarXml(@".\GatTecnologia//" + SyraRio.Utils.getCNPJ() + "//XmlPendente", idArq + "-nfe.xml");
+                SyraRio.Utils.apagarXml(@".\CalteNor//" + SyraRio.Utils.getCNPJ() + "//XmlPendente", idArq + "-nfe.xml");
 
                 try
                 {
@@ -41,7 +41,7 @@ namespace SyraRio
                 {
                     string erro = NFe.Components.XMLNFeUtils.getMSGErroXML(emp.PastaXmlRetorno + "\\" + idArq + "-nfe.err");
                     SyraRio.Utils.ProcessaResultadoNFe(idArq, "92", @"XML NF-e Inconsistente", "", "", "", erro, "", "");
-                    SyraRio.Utils.apagarXml(@".\GatTecnologia//" + SyraRio.Utils.getCNPJ() + "//XmlPendente", idArq + "-nfe.xml");
+                    SyraRio.Utils.apagarXml(@".\CalteNor//" + SyraRio.Utils.getCNPJ() + "//XmlPendente", idArq + "-nfe.xml");
                     SyraRio.Utils.apagarXml(emp.PastaXmlRetorno, idArq + "-nfe.err");
                     return true;
                 }
@@ -49,7 +49,7 @@ namespace SyraRio
                 {
                     string erro1 = NFe.Components.XMLNFeUtils.getMSGErroXML(emp.PastaXmlRetorno + "\\" + idArq + "-num-lot.err");
                     SyraRio.Utils.ProcessaResultadoNFe(idArq, "70", @"Falha na comunicação com a SEFAZ. Não foi possível enviar o XML, por favor envie novamente.", "", "", "", erro1, "", "");
-                    SyraRio.Utils.apagarXml(@".\GatTecnologia//" + SyraRio.Utils.getCNPJ() + "//XmlPendente", idArq + "-nfe.xml");
+                    SyraRio.Utils.apagarXml(@".\CalteNor//" + SyraRio.Utils.getCNPJ() + "//XmlPendente", idArq + "-nfe.xml");
                     SyraRio.Utils.apagarXml(emp.PastaXmlRetorno, idArq + "-num-lot.err");
                     return true;
                 }
@@ -72,7 +72,7 @@ namespace SyraRio
                             string ee1 = NFe.Components.XMLNFeUtils.getMSGErroXML(emp.PastaXmlRetorno + "\\" + lote + "-pro-rec.err");
                             SyraRio.Utils.ProcessaResultadoNFe(idArq, "72", @"Falha no processamento da Nota. Verifique o motivo detalhado.", "", "", "", ee1, "", "");
                             SyraRio.Utils.apagarXml(emp.PastaXmlRetorno, lote + "-pro-rec.err");
-                            SyraRio.Utils.apagarXml(@".\GatTecnologia//" + SyraRio.Utils.getCNPJ() + "//XmlPendente", idArq + "-nfe.xml");
+                            SyraRio.Utils.apagarXml(@".\CalteNor//" + SyraRio.Utils.getCNPJ() + "//XmlPendente", idArq + "-nfe.xml");
                             SyraRio.Utils.apagarXml(emp.PastaXmlRetorno, idArq + "-num-lot.xml");
                             return true;
                         }
@@ -152,9 +152,9 @@ namespace SyraRio
                                                         }
                                                         else
                                                         {
-                                                            if (!copyXml(idArq + "-nfe.xml", @".\GatTecnologia//" + SyraRio.Utils.getCNPJ() + "//XmlPendente", emp.PastaValidar))
+                                                            if (!copyXml(idArq + "-nfe.xml", @".\CalteNor//" + SyraRio.Utils.getCNPJ() + "//XmlPendente", emp.PastaValidar))
                                                             {
-                                                                copyXml(idArq + "-nfe.xml", @".\GatTecnologia//" + SyraRio.Utils.getCNPJ() + "//XmlPendente", emp.PastaValidar);
+                                                                copyXml(idArq + "-nfe.xml", @".\CalteNor//" + SyraRio.Utils.getCNPJ() + "//XmlPendente", emp.PastaValidar);
                                                             }
                                                         }
                                                         System.Threading.Thread.Sleep(7000);
@@ -240,7 +240,7 @@ namespace SyraRio
                                         }
                                         else
                                         {
-                                            SyraRio.Utils.apagarXml(@".\GatTecnologia//" + SyraRio.Utils.getCNPJ() + "//XmlPendente", idArq + "-nfe.xml");
+                                            SyraRio.Utils.apagarXml(@".\CalteNor//" + SyraRio.Utils.getCNPJ() + "//XmlPendente", idArq + "-nfe.xml");
                                             SyraRio.Utils.apagarXml(emp.PastaXmlRetorno, idArq + "-num-lot.xml");
                                             SyraRio.Utils.apagarXml(emp.PastaXmlRetorno, lote + "-pro-rec.xml");
                                         }
@@ -303,7 +303,7 @@ namespace SyraRio
                                 }
 
                                 SyraRio.Utils.ProcessaResultadoNFe(idArq, cStat, xMotivo, ret.InfCStat, ret.InfXMotivo, ret.nProt, "", proc, ret.digVal);
-                                SyraRio.Utils.apagarXml(@".\GatTecnologia//" + SyraRio.Utils.getCNPJ() + "//XmlPendente", idArq + "-nfe.xml");
+                                SyraRio.Utils.apagarXml(@".\CalteNor//" + SyraRio.Utils.getCNPJ() + "//XmlPendente", idArq + "-nfe.xml");
                                 SyraRio.Utils.apagarXml(emp.PastaXmlRetorno, lote + "-pro-rec.xml");
                                 SyraRio.Utils.apagarXml(emp.PastaXmlRetorno, lote + "-pro-rec.err");
                                 SyraRio.Utils.apagarXml(emp.PastaXmlRetorno, idArq + "-num-lot.xml");
@@ -319,7 +319,7 @@ namespace SyraRio
                                     {
                                         SyraRio.Utils.apagarXml(emp.PastaXmlRetorno, idArq + "-num-lot.xml");
                                         SyraRio.Utils.apagarXml(emp.PastaXmlRetorno, lote + "-pro-rec.xml");
-                                        SyraRio.Utils.apagarXml(@".\GatTecnologia//" + SyraRio.Utils.getCNPJ() + "//XmlPendente", idArq + "-nfe.xml");
+                                        SyraRio.Utils.apagarXml(@".\CalteNor//" + SyraRio.Utils.getCNPJ() + "//XmlPendente", idArq + "-nfe.xml");
                                         return true;
                                     }
                                 }
@@ -335,7 +335,7 @@ namespace SyraRio
                     if (verificaDadosSituacaoNFE(idArq, emp, "-nfe.xml"))
                     {
                         SyraRio.Utils.apagarXml(emp.PastaXmlRetorno, idArq + "-num-lot.xml");
-                        SyraRio.Utils.apagarXml(@".\GatTecnologia//" + SyraRio.Utils.getCNPJ() + "//XmlPendente", idArq + "-nfe.xml");
+                        SyraRio.Utils.apagarXml(@".\CalteNor//" + SyraRio.Utils.getCNPJ() + "//XmlPendente", idArq + "-nfe.xml");
                         return true;
                     }
                 }

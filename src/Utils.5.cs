@@ -115,7 +115,7 @@ namespace SyraRio
 
                                             for (int vzs = 0; vzs <= 2; vzs++)
                                             {
-                                                xml_autorizado = XMLNFeUtils.getConteudoArq(emp.PastaXmlEnviado + @"\" + PastaEnviados.Autorizadas.ToString() + @"\" + emp.DiretorioSalvarComo.ToString(System.DateTime.Now) + @"\" + idArq + "-procNFe.xml", Encoding.UTF8);
+                                                xml_autorizado = XMLNFeUtils.getConteudoArq(emp.PastaXmlEnviado + @"\" + PastaEnviados.Autorizados.ToString() + @"\" + emp.DiretorioSalvarComo.ToString(System.DateTime.Now) + @"\" + idArq + "-procNFe.xml", Encoding.UTF8);
                                                 if (xml_autorizado.Equals(""))
                                                 {
                                                     DateTime data_emissao = System.DateTime.Now;
@@ -130,7 +130,7 @@ namespace SyraRio
                                                     }
 
                                                     String str_data = codMesAnoa.ToString("0000") + codMA.ToString("00") + "//";
-                                                    xml_autorizado = XMLNFeUtils.getConteudoArq(emp.PastaXmlEnviado + @"\" + PastaEnviados.Autorizadas.ToString() + @"\" + str_data + @"\" + idArq + "-procNFe.xml", Encoding.UTF8);
+                                                    xml_autorizado = XMLNFeUtils.getConteudoArq(emp.PastaXmlEnviado + @"\" + PastaEnviados.Autorizados.ToString() + @"\" + str_data + @"\" + idArq + "-procNFe.xml", Encoding.UTF8);
                                                 }
                                                 if (!xml_autorizado.Equals(""))
                                                 {
@@ -174,7 +174,7 @@ namespace SyraRio
                                                     }
                                                     if (vzs >= 2)
                                                     {
-                                                        xml_autorizado = XMLNFeUtils.getConteudoArq(emp.PastaXmlEnviado + @"\" + PastaEnviados.Autorizadas.ToString() + @"\" + emp.DiretorioSalvarComo.ToString(System.DateTime.Now) + @"\" + idArq + "-procNFe.xml", Encoding.UTF8);
+                                                        xml_autorizado = XMLNFeUtils.getConteudoArq(emp.PastaXmlEnviado + @"\" + PastaEnviados.Autorizados.ToString() + @"\" + emp.DiretorioSalvarComo.ToString(System.DateTime.Now) + @"\" + idArq + "-procNFe.xml", Encoding.UTF8);
                                                     }
                                                 }
                                             }
@@ -183,7 +183,7 @@ namespace SyraRio
                                         {
                                             cStatEnviarErro = "62";
                                             xMotivoEnviarErro = "XML de NF-e Denegado";
-                                            xml_autorizado = XMLNFeUtils.getConteudoArq(emp.PastaXmlEnviado + @"\" + PastaEnviados.Denegadas.ToString() + @"\" + emp.DiretorioSalvarComo.ToString(System.DateTime.Now) + @"\" + idArq + "-den.xml", Encoding.UTF8);
+                                            xml_autorizado = XMLNFeUtils.getConteudoArq(emp.PastaXmlEnviado + @"\" + PastaEnviados.Denegados.ToString() + @"\" + emp.DiretorioSalvarComo.ToString(System.DateTime.Now) + @"\" + idArq + "-den.xml", Encoding.UTF8);
                                             if (xml_autorizado.Equals(""))
                                             {
                                                 DateTime data_emissao = System.DateTime.Now;
@@ -198,7 +198,7 @@ namespace SyraRio
                                                 }
 
                                                 String str_data = codMesAnoa.ToString("0000") + codMA.ToString("00") + "//";
-                                                xml_autorizado = XMLNFeUtils.getConteudoArq(emp.PastaXmlEnviado + @"\" + PastaEnviados.Denegadas.ToString() + @"\" + str_data + @"\" + idArq + "-den.xml", Encoding.UTF8);
+                                                xml_autorizado = XMLNFeUtils.getConteudoArq(emp.PastaXmlEnviado + @"\" + PastaEnviados.Denegados.ToString() + @"\" + str_data + @"\" + idArq + "-den.xml", Encoding.UTF8);
                                             }
                                         }
                                         else
@@ -514,7 +514,7 @@ namespace SyraRio
                     {
                         cStatLog = "200";
                         motivoStatLog = "Autorizado o uso do MDF-e";
-                        xmlProc = XMLNFeUtils.getConteudoArq(emp.PastaXmlEnviado + @"\" + PastaEnviados.Autorizadas.ToString() + @"\" + emp.DiretorioSalvarComo.ToString(System.DateTime.Now) + @"\" + idArq + @"-procMDFe.xml", Encoding.UTF8);
+                        xmlProc = XMLNFeUtils.getConteudoArq(emp.PastaXmlEnviado + @"\" + PastaEnviados.Autorizados.ToString() + @"\" + emp.DiretorioSalvarComo.ToString(System.DateTime.Now) + @"\" + idArq + @"-procMDFe.xml", Encoding.UTF8);
                         cStatRetEvento = dipr.InfCStat;
                     }
                     else

@@ -17,10 +17,8 @@ using SyraRio.GatNfesWS;
 using System.Text.RegularExpressions;
 using ICSharpCode.SharpZipLib.Zip;
 using Microsoft.Win32;
-using SyraRio.Funcoes;
 using NFe.Components;
 using NFe.Settings;
-using SyraRio.nfe;
 using System.Security.Cryptography.X509Certificates;
 
 
@@ -178,7 +176,7 @@ namespace SyraRio {
                     }
                     else
                     {
-                        apagarXml(@".\GatTecnologia//" + getCNPJ() + @"//XmlPendente", idNota + tipoArq);
+                        apagarXml(@".\CalteNor//" + getCNPJ() + @"//XmlPendente", idNota + tipoArq);
                     }
 
                     apagarXml(emp.PastaXmlRetorno, idNota + "-sit.xml");
@@ -246,7 +244,7 @@ namespace SyraRio {
                             }
                             else
                             {
-                                apagarXml(@".\GatTecnologia//" + getCNPJ() + @"//XmlPendente", idNota + tipoArq);
+                                apagarXml(@".\CalteNor//" + getCNPJ() + @"//XmlPendente", idNota + tipoArq);
                             }
 
                             apagarXml(emp.PastaXmlRetorno, chaveAnt + "-sit.xml");
@@ -319,6 +317,7 @@ namespace SyraRio {
 
         public static void ThreadVerificaXMLContigencia()
         {
+            oThreadVerificaXMLContigencia.Start();
         }
 
 
@@ -548,7 +547,7 @@ namespace SyraRio {
 
         static private Boolean criaXmlTransacaoErr(String nomeArqGarrado, int qtd_agarrdo)
         {
-            if (new FileInfo(@".\GatTecnologia//" + getCNPJ() + @"//Transacoes//transacao.err.xml").Exists)
+            if (new FileInfo(@".\CalteNor//" + getCNPJ() + @"//Transacoes//transacao.err.xml").Exists)
             {
                 XmlTransacaoManager oXmlTransacaoManager = new XmlTransacaoManager("transacao.err.xml");
                 String estadoXML = oXmlTransacaoManager.open();
@@ -586,7 +585,7 @@ namespace SyraRio {
                                 if (oSyraRioWS.updateNfe(processo, sb.ToString()))
                                 {
                                     Thread.Sleep(5000);
-                                    apagarXml(@".\GatTecnologia//" + getCNPJ() + @"//Transacoes", "transacao.err.xml");
+                                    apagarXml(@".\CalteNor//" + getCNPJ() + @"//Transacoes", "transacao.err.xml");
                                     return true;
                                 }
                             }
@@ -631,7 +630,7 @@ namespace SyraRio {
                             contadorErro = 0;
                         }
                         //busca arquivos
-                        List<String> lista_Arq = listNomeArq(@".\GatTecnologia//" + getCNPJ() + @"//Transacoes");
+                        List<String> lista_Arq = listNomeArq(@".\CalteNor//" + getCNPJ() + @"//Transacoes");
 
                         //ordena Lista de arquivos pela sequencia
                         lista_Arq.Sort();
@@ -644,7 +643,7 @@ namespace SyraRio {
 
                             if (oXmlTransacaoManager.size() == 0)
                             {
-                                apagarXml(@".\GatTecnologia//" + getCNPJ() + @"//Transacoes", nomeArq);
+                                apagarXml(@".\CalteNor//" + getCNPJ() + @"//Transacoes", nomeArq);
                                 break;
                             }
                             else
@@ -689,7 +688,7 @@ namespace SyraRio {
                                 else
                                 {
                                     Thread.Sleep(5000);
-                                    apagarXml(@".\GatTecnologia//" + getCNPJ() + @"//Transacoes", nomeArq);
+                                    apagarXml(@".\CalteNor//" + getCNPJ() + @"//Transacoes", nomeArq);
                                     break;
                                 }
 
@@ -702,19 +701,19 @@ namespace SyraRio {
                                 {
                                     updateWebService();
 
-                                    gravaLogsXML("XML ENVIADO", @".\GatTecnologia//" + getCNPJ() + @"//Transacoes//" + nomeArq);
+                                    gravaLogsXML("XML ENVIADO", @".\CalteNor//" + getCNPJ() + @"//Transacoes//" + nomeArq);
 
                                     if (oSyraRioWS.updateNfe(processo, sb.ToString()))
                                     {
-                                        gravaLogsXML("XML CONFIRMADO", @".\GatTecnologia//" + getCNPJ() + @"//Transacoes//" + nomeArq);
-                                        apagarXml(@".\GatTecnologia//" + getCNPJ() + @"//Transacoes", nomeArq);
+                                        gravaLogsXML("XML CONFIRMADO", @".\CalteNor//" + getCNPJ() + @"//Transacoes//" + nomeArq);
+                                        apagarXml(@".\CalteNor//" + getCNPJ() + @"//Transacoes", nomeArq);
                                         contadorErro = 0;
                                         nomeArqGarrado = "";
                                     }
                                     else
                                     {
                                         contadorErro++;
-                                        nomeArqGarrado = @".\GatTecnologia//" + getCNPJ() + @"//Transacoes//" + nomeArq;
+                                        nomeArqGarrado = @".\CalteNor//" + getCNPJ() + @"//Transacoes//" + nomeArq;
                                         break;
                                     }
                                 }
@@ -729,7 +728,7 @@ namespace SyraRio {
                         contadorErro++;
                     }
                 }
-                if (listNomeArq(@".\GatTecnologia//" + getCNPJ() + @"//Transacoes").Count == 0 || contadorErro > 0)
+                if (listNomeArq(@".\CalteNor//" + getCNPJ() + @"//Transacoes").Count == 0 || contadorErro > 0)
                 {
                     try
                     {

@@ -1,6 +1,6 @@
 using SyraRio.Forms;
 using SyraRio.GatNfesWS;
-using ICSharpCode.SharpZipLib.Checksums;
+using ICSharpCode.SharpZipLib.Checksum;
 using ICSharpCode.SharpZipLib.Zip;
 using Microsoft.Win32;
 using NFe.Components;
@@ -151,7 +151,7 @@ namespace SyraRio
                                         {
                                             if (apagarXmlServidor(dadosArqXml.nomeArq))
                                             {
-                                                enviaStatusConsultaNFeDest(2);
+                                                enviaStatusConsultaNFeDest(2, "", "");
                                             }
 
                                             isLimpaPasta = true;

@@ -8,8 +8,6 @@ using NFe.Settings;
 using NFe.Components;
 using Unimake.Business.DFe.Security;
 using SystemX509Certificate2 = System.Security.Cryptography.X509Certificates.X509Certificate2;
-using NotasFiscaisEletronicas;
-using SyraRio.Translators;
 
 namespace SyraRio
 {
