@@ -825,6 +825,7 @@ namespace SyraRio
             {
                 output.Write(buffer, 0, len);
             }
+            input.Close();
             output.Close();
         }
 

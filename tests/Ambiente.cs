@@ -12,8 +12,8 @@ using NFe.Settings;
 namespace SyraRio.Testes
 {
     /// <summary>
-    /// Ambiente único dos testes: pasta de trabalho, stand-in do ERP (processo) e o Emissor
-    /// iniciado pelo seu próprio Main, como o usuário o inicia.
+    /// Ambiente único dos testes: pasta de trabalho, stand-in do ERP e o Emissor (EmissorNFe.exe) iniciados
+    /// como processos, como o usuário os inicia; os testes chamam Utils neste processo sobre a mesma pasta.
     /// </summary>
     public static class Ambiente
     {
@@ -30,6 +30,7 @@ namespace SyraRio.Testes
 
         private static readonly object trava = new object();
         private static Process servidor;
+        private static Process emissor;
         private static bool iniciado;
 
         /// <summary>
@@ -52,24 +53,24 @@ namespace SyraRio.Testes
                 AppDomain.CurrentDomain.DomainUnload += (s, e) => encerrar();
                 AppDomain.CurrentDomain.ProcessExit += (s, e) => encerrar();
 
+                emissor = iniciarMono(Path.Combine(Binarios, "EmissorNFe.exe"), "", Pasta, false);
                 Environment.CurrentDirectory = Pasta;
-                Thread programa = new Thread(() => typeof(Utils).Assembly.EntryPoint.Invoke(null, null));
-                programa.IsBackground = true;
-                programa.SetApartmentState(ApartmentState.STA);
-                programa.Start();
-                Esperar(() => Empresas.FindConfEmpresa(CNPJ, TipoAplicativo.Todos) != null, 60, "o Emissor configurar a empresa");
+                Esperar(() => Empresas.FindConfEmpresa(CNPJ, TipoAplicativo.Todos) != null && !Empresas.FindConfEmpresa(CNPJ, TipoAplicativo.Todos).PastaXmlEnvio.Equals(""), 60, "o Emissor configurar a empresa");
+                Utils.atualizaDadosEmpresa(Utils.getOpcoesLocais());
             }
         }
 
         private static void encerrar()
         {
-            Propriedade.EncerrarApp = true;
-            try
+            foreach (Process processo in new[] { emissor, servidor })
             {
-                servidor.Kill();
-            }
-            catch (Exception)
-            {
+                try
+                {
+                    processo.Kill();
+                }
+                catch (Exception)
+                {
+                }
             }
         }
 
@@ -105,7 +106,7 @@ namespace SyraRio.Testes
 
         private static Process IniciarServidor()
         {
-            Process processo = iniciarMono(Path.Combine(Binarios, "Servidor.exe"), Porta + " \"" + Dados + "\"", Raiz);
+            Process processo = iniciarMono(Path.Combine(Binarios, "Servidor.exe"), Porta + " \"" + Dados + "\"", Raiz, true);
             string linha;
             while ((linha = processo.StandardOutput.ReadLine()) != null && !linha.StartsWith("Servidor ouvindo"))
             {
@@ -116,12 +117,12 @@ namespace SyraRio.Testes
         /// <summary>
         /// Inicia um programa .NET sob Mono, na pasta informada.
         /// </summary>
-        public static Process iniciarMono(string exe, string argumentos, string pasta)
+        public static Process iniciarMono(string exe, string argumentos, string pasta, bool lerSaida)
         {
             ProcessStartInfo psi = new ProcessStartInfo("mono", "\"" + exe + "\" " + argumentos);
             psi.WorkingDirectory = pasta;
             psi.UseShellExecute = false;
-            psi.RedirectStandardOutput = true;
+            psi.RedirectStandardOutput = lerSaida;
             psi.EnvironmentVariables["MONO_IOMAP"] = "all";
             return Process.Start(psi);
         }
@@ -152,10 +153,15 @@ namespace SyraRio.Testes
 
         #region Apoio
 
+        /// <summary>
+        /// Grava o arquivo de uma vez (temporário + rename), como o emissor grava suas respostas.
+        /// </summary>
         public static void Gravar(string caminho, string conteudo)
         {
             Directory.CreateDirectory(Path.GetDirectoryName(caminho));
-            File.WriteAllText(caminho, conteudo);
+            File.WriteAllText(caminho + ".tmp", conteudo);
+            File.Delete(caminho);
+            File.Move(caminho + ".tmp", caminho);
         }
 
         public static void Esperar(Func<bool> condicao, int segundos, string oQue)

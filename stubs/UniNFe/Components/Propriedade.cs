@@ -4,13 +4,7 @@ namespace NFe.Components
     /// <summary>Propriedades globais do aplicativo.</summary>
     public static class Propriedade
     {
-        private static volatile bool encerrarApp;
-
-        /// <summary>Quando verdadeiro, as threads de serviço devem terminar seus laços.</summary>
-        public static bool EncerrarApp
-        {
-            get { return encerrarApp; }
-            set { encerrarApp = value; }
-        }
+        /// <summary>Quando verdadeiro, as threads de serviço terminam seus laços.</summary>
+        public static volatile bool EncerrarApp;
     }
 }
