@@ -26,12 +26,18 @@ namespace SyraRio.Testes
                 Emissor.Resposta("retConsStatServ", cStat, xMotivo, ""));
         }
 
+        private static string enfileirar(string chave)
+        {
+            string fila = Path.Combine(Ambiente.Dados, "empresas", Ambiente.EMPRESA, "fila", "nfe", chave + "-nfe.xml");
+            Ambiente.Gravar(fila, Emissor.DocNFe(chave, "55"));
+            return fila;
+        }
+
         [Fact]
         public void StatusEmOperacaoEntregaAFilaDoErpAoEmissor()
         {
             string chave = Emissor.Chave("55", 50);
-            string fila = Path.Combine(Ambiente.Dados, "empresas", Ambiente.EMPRESA, "fila", "nfe", chave + "-nfe.xml");
-            Ambiente.Gravar(fila, Emissor.DocNFe(chave, "55"));
+            string fila = enfileirar(chave);
 
             responderStatus("107", "Serviço em Operação");
 
@@ -48,8 +54,7 @@ namespace SyraRio.Testes
         public void StatusRejeitadoDevolveAFilaAoErpComOMotivo()
         {
             string chave = Emissor.Chave("55", 51);
-            string fila = Path.Combine(Ambiente.Dados, "empresas", Ambiente.EMPRESA, "fila", "nfe", chave + "-nfe.xml");
-            Ambiente.Gravar(fila, Emissor.DocNFe(chave, "55"));
+            string fila = enfileirar(chave);
 
             responderStatus("280", "Rejeição: Certificado Transmissor inválido");
 
