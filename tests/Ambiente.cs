@@ -62,15 +62,20 @@ namespace SyraRio.Testes
 
         private static void encerrar()
         {
-            foreach (Process processo in new[] { emissor, servidor })
+            try
             {
-                try
+                foreach (Process processo in new[] { emissor, servidor })
                 {
-                    processo.Kill();
+                    if (!processo.HasExited)
+                    {
+                        processo.Kill();
+                        processo.WaitForExit();
+                    }
                 }
-                catch (Exception)
-                {
-                }
+                Directory.Delete(Raiz, true);
+            }
+            catch (Exception)
+            {
             }
         }
 
