@@ -1,5 +1,5 @@
 #!/usr/bin/env bash
-# Inicia o stand-in do ERP (stubs/servidor) e o Emissor NF-e Local numa pasta de trabalho que prepara:
+# Inicia o stand-in do ERP (stubs/servidor), o do emissor UniNFe (stubs/UniNFe) e o Emissor NF-e Local numa pasta de trabalho que prepara:
 #   <pasta>/dados    dados do stand-in do ERP (empresa 1, filas, transações recebidas, downloads)
 #   <pasta>/emissor  pasta de trabalho do Emissor (CalteNor\conexao.gat, sem_https.gat, certificado)
 # Uso: ./iniciar.sh [pasta]   (padrão: ./trabalho; porta do ERP: PORTA, padrão 8790)
@@ -47,5 +47,9 @@ until grep -q "Servidor ouvindo" "$pasta/servidor.log"; do sleep 0.5; kill -0 $s
 echo "ERP (stand-in): http://127.0.0.1:$porta/  dados: $dados"
 
 cd "$emissor"
+mono "$raiz/stubs/UniNFe/bin/Debug/net48/UniNFe.exe" > "$pasta/uninfe.log" 2>&1 &
+uninfe=$!
+trap 'kill $servidor $uninfe 2>/dev/null' EXIT
+echo "UniNFe (stand-in): respondendo nas pastas da empresa; log: $pasta/uninfe.log"
 echo "Emissor NF-e Local: pasta de trabalho $emissor"
 xvfb-run -a mono "$raiz/src/bin/Debug/net48/EmissorNFe.exe"

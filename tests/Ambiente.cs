@@ -185,10 +185,10 @@ namespace SyraRio.Testes
         /// <summary>
         /// Espera a transação que o Emissor entregou ao ERP (updateNfe) com o processo e a chave informados.
         /// </summary>
-        public static Dictionary<string, object> EsperarTransacao(string processo, string chave, int segundos = 240)
+        public static Dictionary<string, object> EsperarTransacao(string processo, string chave, int segundos = 240, string empresa = EMPRESA)
         {
             Dictionary<string, object> achada = null;
-            string pasta = Path.Combine(Dados, "empresas", EMPRESA, "recebidas");
+            string pasta = Path.Combine(Dados, "empresas", empresa, "recebidas");
             Esperar(() =>
             {
                 foreach (string arquivo in Directory.Exists(pasta) ? Directory.GetFiles(pasta, "*.json") : new string[0])

@@ -22,7 +22,16 @@ namespace NFe.Settings
         /// </summary>
         public static Empresa FindConfEmpresa(string cnpj, TipoAplicativo tipo)
         {
-            List<Empresa> lista;
+            List<Empresa> lista = Carregar();
+            Functions.empresaDaThread = lista.FindIndex(e => e.CNPJ.Equals(cnpj) && (e.Servico.Equals("Todos") || e.Servico.Equals(tipo.ToString())));
+            return Functions.empresaDaThread < 0 ? null : lista[Functions.empresaDaThread];
+        }
+
+        /// <summary>
+        /// Relê os arquivos de configuração para Configuracoes e devolve a lista lida (a anterior se um arquivo estiver sendo gravado).
+        /// </summary>
+        public static List<Empresa> Carregar()
+        {
             lock (trava)
             {
                 try
@@ -33,10 +42,8 @@ namespace NFe.Settings
                 {
                     // Arquivo sendo gravado agora: fica a carga anterior.
                 }
-                lista = Configuracoes;
+                return Configuracoes;
             }
-            Functions.empresaDaThread = lista.FindIndex(e => e.CNPJ.Equals(cnpj) && (e.Servico.Equals("Todos") || e.Servico.Equals(tipo.ToString())));
-            return Functions.empresaDaThread < 0 ? null : lista[Functions.empresaDaThread];
         }
 
         private static List<Empresa> carregarEmpresas()
