@@ -46,6 +46,7 @@ namespace SyraRio.Testes
                 }
                 iniciado = true;
 
+                Gravar(Path.Combine(Dados, "versoes.txt"), "8.0\n");
                 PrepararDados(EMPRESA, CNPJ);
                 Directory.CreateDirectory(Path.Combine(Pasta, "CalteNor"));
                 PrepararPastaTrabalho(Pasta, EMPRESA, CNPJ);
@@ -82,11 +83,10 @@ namespace SyraRio.Testes
         #region Preparação
 
         /// <summary>
-        /// Grava a empresa nos dados do stand-in do ERP, com versão aceita e responsável técnico.
+        /// Grava a empresa nos dados do stand-in do ERP, com responsável técnico.
         /// </summary>
         public static void PrepararDados(string empresa, string cnpj)
         {
-            Gravar(Path.Combine(Dados, "versoes.txt"), "8.0\n");
             Gravar(Path.Combine(Dados, "empresas", empresa, "empresa.xml"),
                 "<empresa><usuario>usuario" + empresa + "</usuario><senha>senha" + empresa + "</senha>" +
                 "<cnpj>" + cnpj + "</cnpj><cod_uf>31</cod_uf><ambiente>2</ambiente><sincrono>0</sincrono><nfce_sincrono>1</nfce_sincrono>" +
