@@ -117,13 +117,13 @@ namespace NFe.Components
     {
         #region Constantes
 
-        private const string EspacoNomesNFe = "http://www.portalfiscal.inf.br/nfe";
-        private const string EspacoNomesMDFe = "http://www.portalfiscal.inf.br/mdfe";
+        private const string ESPACO_NOMES_NFE = "http://www.portalfiscal.inf.br/nfe";
+        private const string ESPACO_NOMES_MDFE = "http://www.portalfiscal.inf.br/mdfe";
 
         /// <summary>
         /// Sufixos de nome que o emissor já reconhece.
         /// </summary>
-        private static readonly string[] SufixosEmissor =
+        private static readonly string[] SUFIXOS_EMISSOR =
         {
             "-nfe.xml", "-env-canc.xml", "-ped-inu.xml", "-env-cce.xml", "-env-manif.xml", "-con-dist-dfe.xml",
             "-nfe-down.xml", "-mdfe.xml", "-ped-cons-mdfe-naoenc.xml", "-ped-eve.xml"
@@ -132,7 +132,7 @@ namespace NFe.Components
         /// <summary>
         /// cStat de evento que indicam cancelamento homologado.
         /// </summary>
-        private static readonly string[] SituacoesCancelamento = { "101", "151", "155" };
+        private static readonly string[] SITUACOES_CANCELAMENTO = { "101", "151", "155" };
 
         #endregion
 
@@ -413,7 +413,7 @@ namespace NFe.Components
         /// </summary>
         public static bool criaXMLPedSituacaoNFE(string tpAmb, string chave, string pastaEnvio)
         {
-            return gravarPedido(pastaEnvio + "\\" + chave + "-ped-sit.xml", "consSitNFe", EspacoNomesNFe, "4.00",
+            return gravarPedido(pastaEnvio + "\\" + chave + "-ped-sit.xml", "consSitNFe", ESPACO_NOMES_NFE, "4.00",
                 "tpAmb", tpAmb ?? "", "xServ", "CONSULTAR", "chNFe", chave ?? "");
         }
 
@@ -422,7 +422,7 @@ namespace NFe.Components
         /// </summary>
         public static bool criaXMLPedSituacaoMDFe(string tpAmb, string chave, string pastaEnvio)
         {
-            return gravarPedido(pastaEnvio + "\\" + chave + "-ped-sit.xml", "consSitMDFe", EspacoNomesMDFe, "3.00",
+            return gravarPedido(pastaEnvio + "\\" + chave + "-ped-sit.xml", "consSitMDFe", ESPACO_NOMES_MDFE, "3.00",
                 "tpAmb", tpAmb ?? "", "xServ", "CONSULTAR", "chMDFe", chave ?? "");
         }
 
@@ -431,7 +431,7 @@ namespace NFe.Components
         /// </summary>
         public static bool criaXMLPedRecNFe(string tpAmb, string nRec, string pastaEnvio, string modelo)
         {
-            return gravarPedido(pastaEnvio + "\\" + nRec + "-ped-rec.xml", "consReciNFe", EspacoNomesNFe, "4.00",
+            return gravarPedido(pastaEnvio + "\\" + nRec + "-ped-rec.xml", "consReciNFe", ESPACO_NOMES_NFE, "4.00",
                 "tpAmb", tpAmb ?? "", "nRec", nRec ?? "", "mod", string.IsNullOrEmpty(modelo) ? null : modelo);
         }
 
@@ -440,7 +440,7 @@ namespace NFe.Components
         /// </summary>
         public static bool criaXMLPedRecMDFe(string tpAmb, string nRec, string pastaEnvio, string modelo)
         {
-            return gravarPedido(pastaEnvio + "\\" + nRec + "-ped-rec.xml", "consReciMDFe", EspacoNomesMDFe, "3.00",
+            return gravarPedido(pastaEnvio + "\\" + nRec + "-ped-rec.xml", "consReciMDFe", ESPACO_NOMES_MDFE, "3.00",
                 "tpAmb", tpAmb ?? "", "nRec", nRec ?? "", "mod", string.IsNullOrEmpty(modelo) ? null : modelo);
         }
 
@@ -455,7 +455,7 @@ namespace NFe.Components
         public static string editarXmls(string pasta, string nomeArq, bool semAssinatura)
         {
             if (string.IsNullOrEmpty(nomeArq) ||
-                (!semAssinatura && SufixosEmissor.Any(sufixo => nomeArq.EndsWith(sufixo, StringComparison.OrdinalIgnoreCase))))
+                (!semAssinatura && SUFIXOS_EMISSOR.Any(sufixo => nomeArq.EndsWith(sufixo, StringComparison.OrdinalIgnoreCase))))
             {
                 return nomeArq;
             }
@@ -805,7 +805,7 @@ namespace NFe.Components
             foreach (XmlElement evento in documento.SelectNodes("//*[local-name()='infEvento'][starts-with(local-name(..), 'retEvento')]"))
             {
                 string data = lerTexto(evento, "dhRegEvento");
-                if ((tiposEvento.Contains(lerTexto(evento, "tpEvento")) || SituacoesCancelamento.Contains(lerTexto(evento, "cStat"))) &&
+                if ((tiposEvento.Contains(lerTexto(evento, "tpEvento")) || SITUACOES_CANCELAMENTO.Contains(lerTexto(evento, "cStat"))) &&
                     (escolhido == null || string.CompareOrdinal(data, dataEscolhida) >= 0))
                 {
                     escolhido = evento;

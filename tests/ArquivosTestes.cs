@@ -43,7 +43,7 @@ namespace SyraRio.Testes
             string digVal = Utils.ConvertStringToHex("MTIzNDU2Nzg5MDEyMzQ1Njc4OTA=");
             Assert.Equal("4d54497a4e4455324e7a67354d4445794d7a51314e6a63344f54413d", digVal);
             string esperado = url + digVal + "&cIdToken=000001";
-            Assert.Contains("<qrCode><![CDATA[http://qr.example/?" + esperado + "&cHashQRCode=" + BaseConverter.sha1ApplyHash(esperado + "CSC0001") + "]]></qrCode>",
+            Assert.Contains("<qrCode><![CDATA[http://qr.example/?" + esperado + "&cHashQRCode=60a3644cfb39d62a8652653412cee4f8c57d629a]]></qrCode>",
                 File.ReadAllText(caminho));
         }
 

@@ -24,7 +24,7 @@ namespace SyraRio.Testes
 
             XmlDocument documento = new XmlDocument();
             documento.PreserveWhitespace = true;
-            documento.LoadXml(File.ReadAllText(caminho));
+            documento.Load(caminho);
             File.Delete(caminho);
             XmlElement nfe = (XmlElement)documento.GetElementsByTagName("NFe", Emissor.NS_NFE)[0];
             SignedXml assinatura = new SignedXml(nfe);

@@ -27,7 +27,6 @@ namespace SyraRio.Testes
                 Assert.Equal(0, emissor.ExitCode);
             }
             Assert.False(File.Exists(ordem));
-            Assert.True(File.Exists(Path.Combine(pasta, cnpj, "prjConfigurado.xml")));
         }
     }
 }

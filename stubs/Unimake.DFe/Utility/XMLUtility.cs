@@ -21,6 +21,7 @@ namespace Unimake.Business.DFe.Utility
             new XmlSerializer(typeof(T)).Serialize(texto, objeto);
             XmlDocument documento = new XmlDocument();
             documento.LoadXml(texto.ToString());
+            ((XmlDeclaration)documento.FirstChild).Encoding = "utf-8";
             return documento;
         }
     }
