@@ -1,11 +1,12 @@
 using System;
 using System.IO;
+using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 
 namespace SyraRio
 {
     /// <summary>
-    /// Grava e lê objetos serializáveis em arquivo (ex.: conf.gat).
+    /// Grava objetos serializáveis em arquivo (ex.: conf.gat) e lê de volta as OpcoesLocais.
     /// </summary>
     public static class ObjectSerializaDeserializa
     {
@@ -37,13 +38,30 @@ namespace SyraRio
             {
                 using (FileStream fs = new FileStream(caminho, FileMode.Open, FileAccess.Read))
                 {
-                    return new BinaryFormatter().Deserialize(fs);
+                    BinaryFormatter formatador = new BinaryFormatter();
+                    formatador.Binder = new SomenteOpcoesLocais();
+                    return formatador.Deserialize(fs);
                 }
             }
             catch (Exception ex)
             {
                 Utils.gravaLogs("deserializarObjetos() -> " + ex.Message);
                 return null;
+            }
+        }
+
+        /// <summary>
+        /// Aceita na leitura somente o tipo gravado nos arquivos de conexão (OpcoesLocais).
+        /// </summary>
+        private class SomenteOpcoesLocais : SerializationBinder
+        {
+            public override Type BindToType(string assemblyName, string typeName)
+            {
+                if (typeName.Equals(typeof(OpcoesLocais).FullName))
+                {
+                    return typeof(OpcoesLocais);
+                }
+                throw new SerializationException("Tipo não permitido em arquivo de conexão: " + typeName);
             }
         }
     }

@@ -77,7 +77,7 @@ namespace SyraRio
                     tpEmissao = "1";
                 }
                 
-                return false;
+                return true;
             }
 
             return false;
@@ -100,7 +100,7 @@ namespace SyraRio
                     {
                         tpEmissao = "1";
                     }
-                    return false;
+                    return true;
                 }
             }
             return false;
@@ -965,7 +965,7 @@ namespace SyraRio
             WebClient client = new WebClient();
             string appName = "Emissor NFe - Local V8.0";
             client.Headers["User-Agent"] = appName;
-            Stream stream = client.OpenRead("http://www.fornecedor.example/?wpdmact=process&did=MTI3LmhvdGxpbms=");
+            Stream stream = client.OpenRead("https://www.fornecedor.example/?wpdmact=process&did=MTI3LmhvdGxpbms=");
             using (Stream output = File.Create("Suporte_Remoto.exe"))
             {
                 CopyStream(stream, output);

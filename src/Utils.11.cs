@@ -138,7 +138,7 @@ namespace SyraRio
         public void createDocument(string rootName)
         {
             xmldoc = new XmlDocument();
-            xmldoc.CreateNode(XmlNodeType.XmlDeclaration, "", "");
+            xmldoc.AppendChild(xmldoc.CreateNode(XmlNodeType.XmlDeclaration, "", ""));
 
             root = xmldoc.CreateElement(rootName);
             xmldoc.AppendChild(root);
@@ -150,8 +150,14 @@ namespace SyraRio
             xtr.XmlResolver = null;
 
             xmldoc = new XmlDocument();
-            xmldoc.Load(xtr);
-            xtr.Close();
+            try
+            {
+                xmldoc.Load(xtr);
+            }
+            finally
+            {
+                xtr.Close();
+            }
 
             root = xmldoc.DocumentElement;
         }

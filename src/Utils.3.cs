@@ -245,7 +245,7 @@ public static partial class Utils
 							year--;
 						}
 						string mesAnoRetorno = year.ToString("0000") + mesDataRetorno.ToString("00") + "//";
-						strNFeInut = XMLNFeUtils.getConteudoArq(emp.PastaXmlEnviado + @"\" + PastaEnviados.Autorizados.ToString() + @"\" + mesAnoRetorno + @"\" + idArq + "-ped-inu.xml", Encoding.UTF8);
+						strNFeInut = XMLNFeUtils.getConteudoArq(emp.PastaXmlEnviado + @"\" + PastaEnviados.Autorizados.ToString() + @"\" + mesAnoRetorno + @"\" + idArq + "-procInutNFe.xml", Encoding.UTF8);
 					}
 					if (strNFeInut.Equals(""))
 					{
@@ -498,8 +498,11 @@ public static partial class Utils
 		{
 			enviaStatusLotes("-111", "", idArq, "", "Não foi possível buscar o XML na SEFAZ. Por favor solicite novamente.");
 			apagarXml(".\\CalteNor//" + getCNPJ() + "//SemAssinatura", idArq + "-nfe.xml");
-			apagarXml(emp.PastaXmlRetorno, idArq + "-sit.xml");
-			apagarXml(emp.PastaXmlRetorno, idArq + "-nfe-ret.xml");
+			if (emp != null)
+			{
+				apagarXml(emp.PastaXmlRetorno, idArq + "-sit.xml");
+				apagarXml(emp.PastaXmlRetorno, idArq + "-nfe-ret.xml");
+			}
 			return true;
 		}
 		return false;

@@ -271,7 +271,7 @@ namespace SyraRio
                                 }
                                 else
                                 {
-                                    if (ret.cStat.Equals("103") || ret.InfCStat.Equals("105"))
+                                    if (ret.cStat.Equals("103") || ret.cStat.Equals("105"))
                                     {
                                         /* Nesses casos tenta 9 de 10 e se nao tiver retorno
                                          * vai no -nfe.xml ver se existe algum retorno de situacao dessa nota
@@ -299,7 +299,7 @@ namespace SyraRio
                                      * Aguarda sefaz processando eh tem que sair!
                                      */
                                     cStat = "14";
-                                    xMotivo = ret.InfXMotivo;
+                                    xMotivo = ret.xMotivo;
                                 }
 
                                 SyraRio.Utils.ProcessaResultadoNFe(idArq, cStat, xMotivo, ret.InfCStat, ret.InfXMotivo, ret.nProt, "", proc, ret.digVal);

@@ -271,7 +271,7 @@ namespace SyraRio
                                     //Caso o servidor esteja indisponível, envia msg de status e tenta novamente - só bloqueia o envio do arquivo, não reportando o erro.
                                     if (dipr.cStat.Equals("103") | dipr.cStat.Equals("105"))
                                     {
-                                        enviaStatusLotes(di.cStat, nRec, idArq, emp.PastaXmlRetorno + @"\" + nRec + "-pro-rec.xml", di.xMotivo);
+                                        enviaStatusLotes(dipr.cStat, nRec, idArq, emp.PastaXmlRetorno + @"\" + nRec + "-pro-rec.xml", dipr.xMotivo);
                                         if (numTentativas >= 9)
                                         {
                                             if (!verificaDadosSituacaoNFE(idArq, emp, "-nfe.xml"))
@@ -324,7 +324,7 @@ namespace SyraRio
                                                 return true;
                                             }
                                         }
-                                        enviaStatusLotes(di.cStat, nRec, idArq, emp.PastaXmlRetorno + @"\" + nRec + "-pro-rec.xml", xmot_vl);
+                                        enviaStatusLotes(cstat_s, nRec, idArq, emp.PastaXmlRetorno + @"\" + nRec + "-pro-rec.xml", xmot_vl);
                                         if (numTentativas < 9)
                                         {
                                             if (!verificaDadosSituacaoNFE(idArq, emp, "-nfe.xml"))

@@ -156,7 +156,7 @@ namespace SyraRio
                                 }
 
                                 //Verifica se foi gerado o erro do recibo e gera um novo lote
-                                FileInfo arqRecErr = new FileInfo(emp.PastaXmlRetorno + "\\" + numRec + "-pro-rec.err");
+                                FileInfo arqRecErr = new FileInfo(emp.PastaXmlRetorno + "\\" + keyGerada + "-pro-rec.err");
 
                                 if (arqRecErr.Exists)
                                 {
@@ -220,7 +220,7 @@ namespace SyraRio
 
                         if (arqErroRec.Exists)
                         {
-                            if (numTentativas == 1 && verificaDadosSituacaoNFE(idArq, emp, "-nfe.xml"))
+                            if (numTentativas == 1 && verificaDadosSituacaoMDFe(idArq, emp, "-mdfe.xml"))
                             {
                                 return true;
                             }
@@ -517,6 +517,11 @@ namespace SyraRio
                             erroRetDp = "Xml de Cancelamento Aprovado";
 
                             string processado2 = emp.PastaXmlEnviado + "\\" + PastaEnviados.Autorizados.ToString() + "\\" + emp.DiretorioSalvarComo.ToString(DateTime.Now);
+                            //Verifica se existe o nseqEvento carregado
+                            if (diSit.nSeqEvento.Equals(""))
+                            {
+                                diSit.nSeqEvento = "0";
+                            }
                             processado = XMLNFeUtils.getConteudoArq(processado2 + "\\" + idNota + "_" + diSit.tpEvento + "_" + getZeroFillString(int.Parse(diSit.nSeqEvento), 2) + "-procEventoNFe.xml", System.Text.Encoding.UTF8);
                         }
                         else if (diSit.cStat.Equals("102"))

@@ -22,6 +22,7 @@ namespace SyraRio
         /// </summary>
         static void processaResultadoXml(object param)
         {
+        inicio:
             int ercNFe = 0;
             int ercNFCe = 0;
             int ercNFDest = 0;
@@ -285,7 +286,7 @@ namespace SyraRio
 
                 GC.Collect();
                 Thread.Sleep(1000);
-                processaResultadoXml(null);
+                goto inicio;
             }
         }
 
@@ -296,6 +297,7 @@ namespace SyraRio
         /// </summary>
         static void carregaXMLMDFE(object param)
         {
+        inicio:
             try
             {
                 Thread.Sleep(120000);
@@ -519,7 +521,7 @@ namespace SyraRio
                     Thread.Sleep(30000);
                 }
                 catch (Exception) { }
-                carregaXMLMDFE(null);
+                goto inicio;
             }
             catch (LockRecursionException error)
             {
@@ -531,7 +533,7 @@ namespace SyraRio
                     Thread.Sleep(30000);
                 }
                 catch (Exception) { }
-                carregaXMLMDFE(null);
+                goto inicio;
             }
             catch (Exception error)
             {
@@ -543,7 +545,7 @@ namespace SyraRio
                     Thread.Sleep(30000);
                 }
                 catch (Exception) { }
-                carregaXMLMDFE(null);
+                goto inicio;
             }
         }
 

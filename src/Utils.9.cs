@@ -30,6 +30,7 @@ namespace SyraRio
         #region Envia XML das Notas para o Emissor GDATA
         private static void carregaXmlNfe(object param)
         {
+        inicio:
             try
             {
                 Thread.Sleep(95 * 1000);
@@ -309,7 +310,7 @@ namespace SyraRio
                 }
                 catch (Exception exT) { }
 
-                carregaXmlNfe(null);
+                goto inicio;
             }
             catch (LockRecursionException ex)
             {
@@ -322,7 +323,7 @@ namespace SyraRio
                 }
                 catch (Exception exT) { }
 
-                carregaXmlNfe(null);
+                goto inicio;
             }
             catch (Exception exs)
             {
@@ -335,12 +336,13 @@ namespace SyraRio
                 }
                 catch (Exception exT) { }
 
-                carregaXmlNfe(null);
+                goto inicio;
             }
         }
 
         private static void carregaXMLSEMASSINATURA(object param)
         {
+        inicio:
             try
             {
                 Thread.Sleep(120 * 1000);
@@ -551,7 +553,7 @@ namespace SyraRio
                 }
                 catch (Exception exT) { }
 
-                carregaXMLSEMASSINATURA(null);
+                goto inicio;
             }
             catch (LockRecursionException ex)
             {
@@ -564,7 +566,7 @@ namespace SyraRio
                 }
                 catch (Exception exT) { }
 
-                carregaXMLSEMASSINATURA(null);
+                goto inicio;
             }
             catch (Exception exs)
             {
@@ -577,7 +579,7 @@ namespace SyraRio
                 }
                 catch (Exception exT) { }
 
-                carregaXMLSEMASSINATURA(null);
+                goto inicio;
             }
         }
 
@@ -636,6 +638,10 @@ namespace SyraRio
                 texto = Regex.Replace(matchSHA1.Groups[4].Value, " ", "");
                 p2 = matchSHA1.Groups[5].Value;
             }
+            else
+            {
+                return;
+            }
 
             string hash = BaseConverter.sha1ApplyHash(p1 + texto);
             string urlQrCodeNovo = p3 + p1 + "&cHashQRCode=" + hash + p2;
@@ -661,6 +667,7 @@ namespace SyraRio
         }
         private static void VerificaXMLContigencia(object param)
         {
+        inicio:
             try
             {
                 Empresa oConfEmpresa = null;
@@ -732,8 +739,8 @@ namespace SyraRio
                         };
 
                         configuracao.TipoDFe = TipoDFe.NFCe;
-                        configuracao.CSC = Empresas.Configuracoes[empresa].IdentificadorCSC;
-                        configuracao.CSCIDToken = Convert.ToInt32(String.IsNullOrWhiteSpace(Empresas.Configuracoes[empresa].TokenCSC) ? "0" : Empresas.Configuracoes[empresa].TokenCSC);
+                        configuracao.CSC = Empresas.Configuracoes[empresa].TokenCSC;
+                        configuracao.CSCIDToken = Convert.ToInt32(String.IsNullOrWhiteSpace(Empresas.Configuracoes[empresa].IdentificadorCSC) ? "0" : Empresas.Configuracoes[empresa].IdentificadorCSC);
                         oXmldoc = new Unimake.Business.DFe.Servicos.NFCe.Autorizacao(enviNFe, configuracao).ConteudoXMLAssinado;
                         teste = oXmldoc;
 
@@ -766,7 +773,7 @@ namespace SyraRio
                 }
                 catch (Exception exT) { }
 
-                VerificaXMLContigencia(null);
+                goto inicio;
             }
             catch (LockRecursionException ex)
             {
@@ -779,7 +786,7 @@ namespace SyraRio
                 }
                 catch (Exception exT) { }
 
-                VerificaXMLContigencia(null);
+                goto inicio;
             }
             catch (Exception exs)
             {
@@ -792,7 +799,7 @@ namespace SyraRio
                 }
                 catch (Exception exT) { }
 
-                VerificaXMLContigencia(null);
+                goto inicio;
             }
         }
 
@@ -932,7 +939,7 @@ namespace SyraRio
 
                 arquivoErros.Close();
             }
-            catch (Exception ex) { }
+            catch (Exception ex) { return false; }
 
             return true;
         }

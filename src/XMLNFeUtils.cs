@@ -614,8 +614,8 @@ namespace NFe.Components
                     escreverElemento(escritor, "tpEmis", tpEmissao ?? "");
                     escreverElemento(escritor, "IndSinc", sincrono ? "true" : "false");
                     escreverElemento(escritor, "IndSincNFCe", sincronoNFCe ? "true" : "false");
-                    escreverElemento(escritor, "IdentificadorCSC", csc ?? "");
-                    escreverElemento(escritor, "TokenCSC", idToken ?? "");
+                    escreverElemento(escritor, "IdentificadorCSC", idToken ?? "");
+                    escreverElemento(escritor, "TokenCSC", csc ?? "");
                     escreverElemento(escritor, "DiretorioSalvarComo", "AM");
                     foreach (KeyValuePair<string, string> par in certificado)
                     {

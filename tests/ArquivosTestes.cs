@@ -45,6 +45,11 @@ namespace SyraRio.Testes
             string esperado = url + digVal + "&cIdToken=000001";
             Assert.Contains("<qrCode><![CDATA[http://qr.example/?" + esperado + "&cHashQRCode=60a3644cfb39d62a8652653412cee4f8c57d629a]]></qrCode>",
                 File.ReadAllText(caminho));
+
+            string semHash = "<NFe><infNFeSupl><qrCode><![CDATA[http://qr.example/?p=" + Emissor.Chave("65", 902) + "|2|2|1|ABCDEF]]></qrCode></infNFeSupl><Signature><DigestValue>MTIz</DigestValue></Signature></NFe>";
+            Ambiente.Gravar(caminho, semHash);
+            Utils.gerarQRCODE(caminho);
+            Assert.Equal(semHash, File.ReadAllText(caminho));
         }
 
         [Fact]

@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using NFe.Components;
 using Xunit;
@@ -43,6 +44,15 @@ namespace SyraRio.Testes
             Assert.Equal("17", dados["situacao"]);
             Assert.Equal("131260000000021", dados["protocolo"]);
             Assert.Equal("<procInutNFe/>", dados["xml"]);
+
+            //procInutNFe gravado pelo emissor na pasta do mês anterior
+            string anterior = "31261234567800019955001000000110000000011";
+            Ambiente.Gravar(Emissor.Retorno(anterior + "-inu.xml"), "<retInutNFe xmlns=\"" + Emissor.NS_NFE + "\" versao=\"4.00\"><infInut><tpAmb>2</tpAmb><cStat>102</cStat><xMotivo>Inutilização de número homologado</xMotivo><nProt>131260000000024</nProt></infInut></retInutNFe>");
+            Ambiente.Gravar(Path.Combine(Emissor.Emp.PastaXmlEnviado, PastaEnviados.Autorizados.ToString(), DateTime.Now.AddMonths(-1).ToString("yyyyMM"), anterior + "-procInutNFe.xml"), "<procInutNFe>anterior</procInutNFe>");
+            Emissor.Pendente(anterior + "-ped-inu.xml", "<inutNFe/>");
+
+            dados = Ambiente.EsperarTransacao("ProcessaResultadoPedidoInutilizacaoNFe", anterior);
+            Assert.Equal("<procInutNFe>anterior</procInutNFe>", dados["xml"]);
         }
 
         [Fact]

@@ -42,6 +42,8 @@ namespace SyraRio.Testes
             Assert.Equal(31, emp.UnidadeFederativaCodigo);
             Assert.Equal(2, emp.AmbienteCodigo);
             Assert.False(emp.IndSinc);
+            Assert.Equal("000001", emp.IdentificadorCSC);
+            Assert.Equal("CSC0001", emp.TokenCSC);
             Assert.Equal(Path.Combine(Ambiente.Pasta, "certificado.pfx"), emp.CertificadoArquivo);
             Assert.NotNull(emp.X509Certificado);
         }

@@ -1,3 +1,4 @@
+using System.IO;
 using NFe.Components;
 using Xunit;
 
@@ -42,6 +43,34 @@ namespace SyraRio.Testes
             dados = Ambiente.EsperarTransacao("ProcessaResultadoConsMDFeEvent", encerrado);
             Assert.Equal("213", dados["situacao"]);
             Assert.Equal("<procEventoMDFe>encerramento</procEventoMDFe>", dados["xml"]);
+        }
+
+        [Fact]
+        public void MDFeAssincronoComErroNaConsultaDoReciboOuNoEnvioDoLote()
+        {
+            string consulta = Emissor.Chave("58", 50);
+            Ambiente.Gravar(Emissor.Retorno(consulta + "-num-lot.xml"), "<DadosLote><NumeroLoteGerado>50</NumeroLoteGerado></DadosLote>");
+            Ambiente.Gravar(Emissor.Retorno("000000000000050-rec.xml"), Emissor.Resposta("retEnviMDFe", "103", "Lote recebido com sucesso", "<infRec><nRec>931000000000050</nRec></infRec>", Emissor.NS_MDFE));
+            Ambiente.Gravar(Emissor.Retorno("931000000000050-pro-rec.err"), "Arquivo: 931000000000050-ped-rec.xml\nMensagem: Falha na conexão com a SEFAZ\n");
+
+            Utils.precessaXMLMDFe(Emissor.Emp, consulta, 2);
+
+            var dados = Ambiente.EsperarTransacao("ProcessaResultadoMDFe", consulta);
+            Assert.Equal("72", dados["situacao"]);
+            Assert.Equal("Falha na conexão com a SEFAZ", dados["descricaoCompleta"]);
+            Assert.False(File.Exists(Emissor.Retorno("931000000000050-pro-rec.err")));
+
+            string envio = Emissor.Chave("58", 51);
+            Ambiente.Gravar(Emissor.Retorno(envio + "-num-lot.xml"), "<DadosLote><NumeroLoteGerado>51</NumeroLoteGerado></DadosLote>");
+            Ambiente.Gravar(Emissor.Retorno("000000000000051-rec.err"), "Mensagem: Falha no envio do lote\n");
+            Ambiente.Gravar(Emissor.Retorno(envio + "-sit.xml"), Emissor.Resposta("retConsSitMDFe", "100", "Autorizado o uso do MDF-e", Emissor.Prot("MDFe", envio, "100", "931260000000051", "ZGlnNTE="), Emissor.NS_MDFE));
+            Ambiente.Gravar(Emissor.Enviado(PastaEnviados.Autorizados, envio + "-procMDFe.xml"), "<mdfeProc>consultado</mdfeProc>");
+
+            Assert.True(Utils.precessaXMLMDFe(Emissor.Emp, envio, 1));
+
+            dados = Ambiente.EsperarTransacao("ProcessaResultadoMDFe", envio);
+            Assert.Equal("200", dados["situacao"]);
+            Assert.Equal("<mdfeProc>consultado</mdfeProc>", dados["xml"]);
         }
     }
 }

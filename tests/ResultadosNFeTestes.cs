@@ -94,5 +94,33 @@ namespace SyraRio.Testes
             Assert.Equal("131260000000016", dados["protocolo"]);
             Assert.Equal("<nfeProc>duplicada</nfeProc>", dados["xml"]);
         }
+
+        [Fact]
+        public void DuplicidadeComSituacaoCanceladaSemEventoAchadaPorOutraChaveDaMesmaNota()
+        {
+            string chave = Emissor.Chave("65", 7);
+            string outra = chave.Substring(0, 38) + "000171";
+            Ambiente.Gravar(Emissor.Retorno(outra + "-sit.xml"), Emissor.Resposta("retConsSitNFe", "101", "Cancelamento de NF-e homologado", "<chNFe>" + outra + "</chNFe>"));
+            loteSincrono(chave, 17, Emissor.Prot("NFe", chave, "204", "", ""));
+            Emissor.Pendente(chave + "-nfe.xml", Emissor.DocNFe(chave, "65"));
+
+            var dados = Ambiente.EsperarTransacao("ProcessaResultadoNFe", outra);
+            Assert.Equal("16", dados["situacao"]);
+            Ambiente.Esperar(() => !Emissor.ExistePendente(chave + "-nfe.xml"), 30, "a limpeza do XML pendente");
+        }
+
+        [Fact]
+        public void LoteEmProcessamentoNaoEncerraANota()
+        {
+            string chave = Emissor.Chave("65", 8);
+            string protocolo = Emissor.Retorno("000000000000018-pro-rec.xml");
+            Ambiente.Gravar(Emissor.Retorno(chave + "-num-lot.xml"), "<DadosLote><NumeroLoteGerado>18</NumeroLoteGerado></DadosLote>");
+            Ambiente.Gravar(protocolo, Emissor.Resposta("retEnviNFe", "105", "Lote em processamento", ""));
+
+            Assert.False(Utils.precessaXMLNFeSincrono(Emissor.Emp, chave, 0, 0));
+            Assert.True(File.Exists(protocolo));
+            File.Delete(protocolo);
+            File.Delete(Emissor.Retorno(chave + "-num-lot.xml"));
+        }
     }
 }
