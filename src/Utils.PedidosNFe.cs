@@ -12,14 +12,12 @@ public static partial class Utils
 {
 	private static bool processaXMLCCE(Empresa emp, string idArq)
 	{
-		bool result;
 		try
 		{
-			string pattern = "[0-9]*[-][0-9]{1,2}";
-			string idArq2 = trataChavePadrao(idArq, pattern);
-			if (new FileInfo(emp.PastaXmlRetorno + @"\" + idArq2 + @"-ret-env-cce.xml").Exists)
+			string idArqSequencia = trataChavePadrao(idArq, "[0-9]*[-][0-9]{1,2}");
+			if (new FileInfo(emp.PastaXmlRetorno + @"\" + idArqSequencia + @"-ret-env-cce.xml").Exists)
 			{
-				DadosInfoCCE dadosCCE = XMLNFeUtils.lerXMLRetEnvCEE(emp.PastaXmlRetorno + @"\" + idArq2 + @"-ret-env-cce.xml");
+				DadosInfoCCE dadosCCE = XMLNFeUtils.lerXMLRetEnvCEE(emp.PastaXmlRetorno + @"\" + idArqSequencia + @"-ret-env-cce.xml");
 				if (dadosCCE.EventCStat != null && !dadosCCE.EventCStat.Equals(""))
 				{
 					string sBipCodAlerta = dadosCCE.EventCStat;
@@ -35,7 +33,7 @@ public static partial class Utils
 						if (sBipCodAlerta.Equals("135") || sBipCodAlerta.Equals("136"))
 						{
 							string pastaXmlEnviado = emp.PastaXmlEnviado + @"\" + PastaEnviados.Autorizados + @"\" + emp.DiretorioSalvarComo.ToString(DateTime.Now);
-							string[] tmpChaveNFe = Regex.Split(idArq2, "-");
+							string[] tmpChaveNFe = Regex.Split(idArqSequencia, "-");
 							string strChaveNFe = "";
 							if (tmpChaveNFe.Length > 1)
 							{
@@ -49,7 +47,7 @@ public static partial class Utils
 							}
 							else
 							{
-								strChaveNFe = Regex.Replace(idArq2, "[-]", "_");
+								strChaveNFe = Regex.Replace(idArqSequencia, "[-]", "_");
 							}
 							xmlRetorno = XMLNFeUtils.getConteudoArq(pastaXmlEnviado + @"\" + strChaveNFe + "-procEventoNFe.xml", Encoding.UTF8);
 						}
@@ -58,57 +56,53 @@ public static partial class Utils
 					{
 						gravaLogs("processaXMLCCE() -> " + e.Message);
 					}
-					ProcessaResultadoCCE(idArq2, sBipCodAlerta, sBipAlerta, xmlRetorno);
-					apagarXml(".\\CalteNor//" + getCNPJ() + "//XmlPendente", idArq2 + "-env-cce.xml");
-					apagarXml(emp.PastaXmlRetorno, idArq2 + "-ret-env-cce.xml");
-					result = true;
+					ProcessaResultadoCCE(idArqSequencia, sBipCodAlerta, sBipAlerta, xmlRetorno);
+					apagarXml(".\\CalteNor//" + getCNPJ() + "//XmlPendente", idArqSequencia + "-env-cce.xml");
+					apagarXml(emp.PastaXmlRetorno, idArqSequencia + "-ret-env-cce.xml");
+					return true;
 				}
 				else
 				{
 					if (dadosCCE.cStat.Equals("103") || dadosCCE.cStat.Equals("105"))
 					{
-						result = true;
+						return true;
 					}
 					else
 					{
-						result = false;
+						return false;
 					}
 				}
-				return result;
 			}
-			string pattern2 = "[0-9]*";
-			string idArq3 = trataChavePadrao(idArq, pattern2);
-			if (new FileInfo(emp.PastaXmlRetorno + @"\" + idArq3 + @"-ret-env-cce.err").Exists)
+			string chave = trataChavePadrao(idArq, "[0-9]*");
+			if (new FileInfo(emp.PastaXmlRetorno + @"\" + chave + @"-ret-env-cce.err").Exists)
 			{
-				string BipAlerta2 = XMLNFeUtils.getMSGErroXML(emp.PastaXmlRetorno + @"\" + idArq3 + @"-ret-env-cce.err");
-				ErroProcessandoCCE(idArq3, BipAlerta2, "");
-				apagarXml(".\\CalteNor//" + getCNPJ() + "//XmlPendente", idArq3 + "-env-cce.xml");
-				apagarXml(emp.PastaXmlRetorno, idArq3 + "-ret-env-cce.err");
-				result = true;
+				string BipAlerta = XMLNFeUtils.getMSGErroXML(emp.PastaXmlRetorno + @"\" + chave + @"-ret-env-cce.err");
+				ErroProcessandoCCE(chave, BipAlerta, "");
+				apagarXml(".\\CalteNor//" + getCNPJ() + "//XmlPendente", chave + "-env-cce.xml");
+				apagarXml(emp.PastaXmlRetorno, chave + "-ret-env-cce.err");
+				return true;
 			}
 			else
 			{
-				if (new FileInfo(emp.PastaXmlRetorno + @"\" + idArq2 + @"-ret-env-cce.err").Exists)
+				if (new FileInfo(emp.PastaXmlRetorno + @"\" + idArqSequencia + @"-ret-env-cce.err").Exists)
 				{
-					string BipAlerta3 = XMLNFeUtils.getMSGErroXML(emp.PastaXmlRetorno + @"\" + idArq2 + @"-ret-env-cce.err");
-					ErroProcessandoCCE(idArq2, BipAlerta3, "");
-					apagarXml(".\\CalteNor//" + getCNPJ() + "//XmlPendente", idArq2 + "-env-cce.xml");
-					apagarXml(emp.PastaXmlRetorno, idArq2 + "-ret-env-cce.err");
-					result = true;
+					string BipAlerta = XMLNFeUtils.getMSGErroXML(emp.PastaXmlRetorno + @"\" + idArqSequencia + @"-ret-env-cce.err");
+					ErroProcessandoCCE(idArqSequencia, BipAlerta, "");
+					apagarXml(".\\CalteNor//" + getCNPJ() + "//XmlPendente", idArqSequencia + "-env-cce.xml");
+					apagarXml(emp.PastaXmlRetorno, idArqSequencia + "-ret-env-cce.err");
+					return true;
 				}
 				else
 				{
-					result = false;
+					return false;
 				}
 			}
-			return result;
 		}
-		catch (Exception e2)
+		catch (Exception e)
 		{
-			gravaLogs("processaXMLCCE() -> " + e2.Message);
+			gravaLogs("processaXMLCCE() -> " + e.Message);
 		}
-		result = false;
-		return result;
+		return false;
 	}
 
 	private static bool processaXMLPedCan(Empresa emp, string idArq)
@@ -207,9 +201,9 @@ public static partial class Utils
 				return true;
 			}
 		}
-		catch (Exception e2)
+		catch (Exception e)
 		{
-			gravaLogs("processaXMLPedCan() -> " + e2.Message);
+			gravaLogs("processaXMLPedCan() -> " + e.Message);
 		}
 		return false;
 	}
@@ -270,17 +264,16 @@ public static partial class Utils
 				return true;
 			}
 		}
-		catch (Exception e2)
+		catch (Exception e)
 		{
-			gravaLogs("processaXMLPeInut() -> " + e2.Message);
+			gravaLogs("processaXMLPeInut() -> " + e.Message);
 		}
 		return false;
 	}
 
 	public static bool revalidarXmlsSemAssinatura(string idArq, int contNumTentativas_SemAssinatura)
 	{
-		Empresa emp = null;
-		emp = Empresas.FindConfEmpresa(getCNPJ(), TipoAplicativo.Todos);
+		Empresa emp = Empresas.FindConfEmpresa(getCNPJ(), TipoAplicativo.Todos);
 		if (emp != null && !emp.PastaXmlEnvio.Equals(""))
 		{
 			if (new FileInfo(emp.PastaXmlRetorno + @"\" + idArq + "-sit.xml").Exists)
@@ -306,36 +299,36 @@ public static partial class Utils
 				{
 					int ano = Convert.ToInt32(regex_data_emissao.Groups[1].Value);
 					int mes_Atual = Convert.ToInt32(regex_data_emissao.Groups[3].Value);
-					int mes_Ant = 1;
+					int dia = 1;
 					int hora = Convert.ToInt32(regex_data_emissao.Groups[7].Value);
 					int minutos = Convert.ToInt32(regex_data_emissao.Groups[9].Value);
 					int segundos = 0;
-					dataRecbto_Aprovado_Atual = new DateTime(ano, mes_Atual, mes_Ant, hora, minutos, segundos);
-					int mes_Ant2 = mes_Atual - 1;
-					if (mes_Ant2 == 0)
+					dataRecbto_Aprovado_Atual = new DateTime(ano, mes_Atual, dia, hora, minutos, segundos);
+					int mes_Ant = mes_Atual - 1;
+					if (mes_Ant == 0)
 					{
-						mes_Ant2 = 12;
+						mes_Ant = 12;
 						ano--;
 					}
-					dataRecbto_Aprovado_Ant = new DateTime(ano, mes_Ant2, mes_Ant, hora, minutos, segundos);
+					dataRecbto_Aprovado_Ant = new DateTime(ano, mes_Ant, dia, hora, minutos, segundos);
 				}
 				regex_data_emissao = Regex.Match(dhRecbto_cancelado, "([0-9]{4})([-])([0-9]{2})([-])([0-9]{2})([T])([0-9]{2})([:])([0-9]{2})", RegexOptions.IgnoreCase);
 				if (regex_data_emissao.Success)
 				{
-					int ano2 = Convert.ToInt32(regex_data_emissao.Groups[1].Value);
-					int mes_Atual2 = Convert.ToInt32(regex_data_emissao.Groups[3].Value);
-					int mes_Ant3 = 1;
-					int hora2 = Convert.ToInt32(regex_data_emissao.Groups[7].Value);
-					int minutos2 = Convert.ToInt32(regex_data_emissao.Groups[9].Value);
-					int segundos2 = 0;
-					dataRecbto_Cancelado_Atual = new DateTime(ano2, mes_Atual2, mes_Ant3, hora2, minutos2, segundos2);
-					int mes_Ant4 = mes_Atual2 - 1;
-					if (mes_Ant4 == 0)
+					int ano = Convert.ToInt32(regex_data_emissao.Groups[1].Value);
+					int mes_Atual = Convert.ToInt32(regex_data_emissao.Groups[3].Value);
+					int dia = 1;
+					int hora = Convert.ToInt32(regex_data_emissao.Groups[7].Value);
+					int minutos = Convert.ToInt32(regex_data_emissao.Groups[9].Value);
+					int segundos = 0;
+					dataRecbto_Cancelado_Atual = new DateTime(ano, mes_Atual, dia, hora, minutos, segundos);
+					int mes_Ant = mes_Atual - 1;
+					if (mes_Ant == 0)
 					{
-						mes_Ant4 = 12;
-						ano2--;
+						mes_Ant = 12;
+						ano--;
 					}
-					dataRecbto_Cancelado_Ant = new DateTime(ano2, mes_Ant4, mes_Ant3, hora2, minutos2, segundos2);
+					dataRecbto_Cancelado_Ant = new DateTime(ano, mes_Ant, dia, hora, minutos, segundos);
 				}
 				if (dadosSitNFeAno.cStat.Equals("100") || dadosSitNFeAno.cStat.Equals("150"))
 				{
@@ -381,12 +374,11 @@ public static partial class Utils
 					codComplementarSalvarRetorno = "16";
 					strXmlRetorno = "Xml de Cancelamento retornado com sucesso.";
 					pasta = emp.PastaXmlEnviado + @"\" + PastaEnviados.Autorizados.ToString() + @"\" + emp.DiretorioSalvarComo.ToString(dataRecbto_Cancelado_Atual);
-					string[] Files = listNomeArq(pasta).ToArray();
-					foreach (string File in Files)
+					foreach (string nomeArq in listNomeArq(pasta))
 					{
-						if (Regex.Match(File, "^" + idArq + ".*?-procEventoNFe.xml$", RegexOptions.IgnoreCase).Success)
+						if (Regex.Match(nomeArq, "^" + idArq + ".*?-procEventoNFe.xml$", RegexOptions.IgnoreCase).Success)
 						{
-							strXmlNFeCancelada = XMLNFeUtils.getConteudoArq(pasta + File, Encoding.UTF8);
+							strXmlNFeCancelada = XMLNFeUtils.getConteudoArq(pasta + nomeArq, Encoding.UTF8);
 							if (strXmlNFeCancelada.Equals(""))
 							{
 								break;
@@ -398,11 +390,11 @@ public static partial class Utils
 					if (strXmlNFeCancelada.Equals(""))
 					{
 						pasta = emp.PastaXmlEnviado + @"\" + PastaEnviados.Autorizados.ToString() + @"\" + emp.DiretorioSalvarComo.ToString(dataRecbto_Cancelado_Ant);
-						foreach (string File2 in listNomeArq(pasta))
+						foreach (string nomeArq in listNomeArq(pasta))
 						{
-							if (Regex.Match(File2, $"^{idArq}.*?-procEventoNFe.xml$", RegexOptions.IgnoreCase).Success)
+							if (Regex.Match(nomeArq, $"^{idArq}.*?-procEventoNFe.xml$", RegexOptions.IgnoreCase).Success)
 							{
-								strXmlNFeCancelada = XMLNFeUtils.getConteudoArq(pasta + File2, Encoding.UTF8);
+								strXmlNFeCancelada = XMLNFeUtils.getConteudoArq(pasta + nomeArq, Encoding.UTF8);
 								if (strXmlNFeCancelada.Equals(""))
 								{
 									break;
@@ -414,8 +406,8 @@ public static partial class Utils
 					}
 					if (strXmlNFeCancelada.Equals(""))
 					{
-						string nfeRetorno2 = XMLNFeUtils.getConteudoArq(emp.PastaXmlRetorno + @"\" + idArq + "-sit.xml", Encoding.UTF8);
-						enviaStatusLotes("-111", "", idArq, nfeRetorno2, "Não foi possível buscar o XML de Cancelamento na SEFAZ. Por favor solicite novamente.");
+						string nfeRetorno = XMLNFeUtils.getConteudoArq(emp.PastaXmlRetorno + @"\" + idArq + "-sit.xml", Encoding.UTF8);
+						enviaStatusLotes("-111", "", idArq, nfeRetorno, "Não foi possível buscar o XML de Cancelamento na SEFAZ. Por favor solicite novamente.");
 					}
 					apagarXml(".\\CalteNor//" + getCNPJ() + "//SemAssinatura", idArq + "-nfe.xml");
 					apagarXml(emp.PastaXmlRetorno, idArq + "-sit.xml");
