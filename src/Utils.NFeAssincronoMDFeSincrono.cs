@@ -118,18 +118,18 @@ namespace SyraRio
                                                 xml_autorizado = XMLNFeUtils.getConteudoArq(emp.PastaXmlEnviado + @"\" + PastaEnviados.Autorizados.ToString() + @"\" + emp.DiretorioSalvarComo.ToString(System.DateTime.Now) + @"\" + idArq + "-procNFe.xml", Encoding.UTF8);
                                                 if (xml_autorizado.Equals(""))
                                                 {
-                                                    DateTime data_emissao = System.DateTime.Now;
-                                                    int codMesAno = data_emissao.Month;
-                                                    int codMesAnoa = data_emissao.Year;
-                                                    int codMA = codMesAno - 1;
+                                                    DateTime dataAtual = System.DateTime.Now;
+                                                    int mes = dataAtual.Month;
+                                                    int ano = dataAtual.Year;
+                                                    int mesAnterior = mes - 1;
 
-                                                    if (codMA == 0)
+                                                    if (mesAnterior == 0)
                                                     {
-                                                        codMA = 12;
-                                                        codMesAnoa--;
+                                                        mesAnterior = 12;
+                                                        ano--;
                                                     }
 
-                                                    String str_data = codMesAnoa.ToString("0000") + codMA.ToString("00") + "//";
+                                                    String str_data = ano.ToString("0000") + mesAnterior.ToString("00") + "//";
                                                     xml_autorizado = XMLNFeUtils.getConteudoArq(emp.PastaXmlEnviado + @"\" + PastaEnviados.Autorizados.ToString() + @"\" + str_data + @"\" + idArq + "-procNFe.xml", Encoding.UTF8);
                                                 }
                                                 if (!xml_autorizado.Equals(""))
@@ -186,18 +186,18 @@ namespace SyraRio
                                             xml_autorizado = XMLNFeUtils.getConteudoArq(emp.PastaXmlEnviado + @"\" + PastaEnviados.Denegados.ToString() + @"\" + emp.DiretorioSalvarComo.ToString(System.DateTime.Now) + @"\" + idArq + "-den.xml", Encoding.UTF8);
                                             if (xml_autorizado.Equals(""))
                                             {
-                                                DateTime data_emissao = System.DateTime.Now;
-                                                int codMesAno = data_emissao.Month;
-                                                int codMesAnoa = data_emissao.Year;
-                                                int codMA = codMesAno - 1;
+                                                DateTime dataAtual = System.DateTime.Now;
+                                                int mes = dataAtual.Month;
+                                                int ano = dataAtual.Year;
+                                                int mesAnterior = mes - 1;
 
-                                                if (codMA == 0)
+                                                if (mesAnterior == 0)
                                                 {
-                                                    codMA = 12;
-                                                    codMesAnoa--;
+                                                    mesAnterior = 12;
+                                                    ano--;
                                                 }
 
-                                                String str_data = codMesAnoa.ToString("0000") + codMA.ToString("00") + "//";
+                                                String str_data = ano.ToString("0000") + mesAnterior.ToString("00") + "//";
                                                 xml_autorizado = XMLNFeUtils.getConteudoArq(emp.PastaXmlEnviado + @"\" + PastaEnviados.Denegados.ToString() + @"\" + str_data + @"\" + idArq + "-den.xml", Encoding.UTF8);
                                             }
                                         }

@@ -47,8 +47,8 @@ namespace SyraRio
                 }
                 else if (fileReciboErr.Exists)
                 {
-                    string erro1 = NFe.Components.XMLNFeUtils.getMSGErroXML(emp.PastaXmlRetorno + "\\" + idArq + "-num-lot.err");
-                    SyraRio.Utils.ProcessaResultadoNFe(idArq, "70", @"Falha na comunicação com a SEFAZ. Não foi possível enviar o XML, por favor envie novamente.", "", "", "", erro1, "", "");
+                    string erro = NFe.Components.XMLNFeUtils.getMSGErroXML(emp.PastaXmlRetorno + "\\" + idArq + "-num-lot.err");
+                    SyraRio.Utils.ProcessaResultadoNFe(idArq, "70", @"Falha na comunicação com a SEFAZ. Não foi possível enviar o XML, por favor envie novamente.", "", "", "", erro, "", "");
                     SyraRio.Utils.apagarXml(@".\CalteNor//" + SyraRio.Utils.getCNPJ() + "//XmlPendente", idArq + "-nfe.xml");
                     SyraRio.Utils.apagarXml(emp.PastaXmlRetorno, idArq + "-num-lot.err");
                     return true;
@@ -69,8 +69,8 @@ namespace SyraRio
                         FileInfo fileRecErro = new FileInfo(emp.PastaXmlRetorno + "\\" + lote + "-pro-rec.err");
                         if (fileRecErro.Exists)
                         {
-                            string ee1 = NFe.Components.XMLNFeUtils.getMSGErroXML(emp.PastaXmlRetorno + "\\" + lote + "-pro-rec.err");
-                            SyraRio.Utils.ProcessaResultadoNFe(idArq, "72", @"Falha no processamento da Nota. Verifique o motivo detalhado.", "", "", "", ee1, "", "");
+                            string erro = NFe.Components.XMLNFeUtils.getMSGErroXML(emp.PastaXmlRetorno + "\\" + lote + "-pro-rec.err");
+                            SyraRio.Utils.ProcessaResultadoNFe(idArq, "72", @"Falha no processamento da Nota. Verifique o motivo detalhado.", "", "", "", erro, "", "");
                             SyraRio.Utils.apagarXml(emp.PastaXmlRetorno, lote + "-pro-rec.err");
                             SyraRio.Utils.apagarXml(@".\CalteNor//" + SyraRio.Utils.getCNPJ() + "//XmlPendente", idArq + "-nfe.xml");
                             SyraRio.Utils.apagarXml(emp.PastaXmlRetorno, idArq + "-num-lot.xml");
@@ -107,16 +107,16 @@ namespace SyraRio
 
                                             if (proc.Equals(""))
                                             {
-                                                DateTime querendoUMmes = DateTime.Now;
-                                                int mesmesmo = querendoUMmes.Month;
-                                                int anomesmo = querendoUMmes.Year;
-                                                int submesmo = mesmesmo - 1;
-                                                if (submesmo == 0)
+                                                DateTime dataAtual = DateTime.Now;
+                                                int mes = dataAtual.Month;
+                                                int ano = dataAtual.Year;
+                                                int mesAnterior = mes - 1;
+                                                if (mesAnterior == 0)
                                                 {
-                                                    submesmo = 12;
-                                                    anomesmo = anomesmo - 1;
+                                                    mesAnterior = 12;
+                                                    ano = ano - 1;
                                                 }
-                                                string DiretorioSalvarComo = anomesmo.ToString("0000") + submesmo.ToString("00") + "//";
+                                                string DiretorioSalvarComo = ano.ToString("0000") + mesAnterior.ToString("00") + "//";
 
                                                 proc = NFe.Components.XMLNFeUtils.getConteudoArq(emp.PastaXmlEnviado + "\\" + NFe.Components.PastaEnviados.Autorizados.ToString() + "\\" + DiretorioSalvarComo + "\\" + idArq + "-procNFe.xml", Encoding.UTF8);
                                             }
@@ -187,16 +187,16 @@ namespace SyraRio
 
                                         if (proc.Equals(""))
                                         {
-                                            DateTime querendoUMmes = DateTime.Now;
-                                            int mesmesmo = querendoUMmes.Month;
-                                            int anomesmo = querendoUMmes.Year;
-                                            int submesmo = mesmesmo - 1;
-                                            if (submesmo == 0)
+                                            DateTime dataAtual = DateTime.Now;
+                                            int mes = dataAtual.Month;
+                                            int ano = dataAtual.Year;
+                                            int mesAnterior = mes - 1;
+                                            if (mesAnterior == 0)
                                             {
-                                                submesmo = 12;
-                                                anomesmo = anomesmo - 1;
+                                                mesAnterior = 12;
+                                                ano = ano - 1;
                                             }
-                                            string DiretorioSalvarComo = anomesmo.ToString("0000") + submesmo.ToString("00") + "//";
+                                            string DiretorioSalvarComo = ano.ToString("0000") + mesAnterior.ToString("00") + "//";
 
                                             proc = NFe.Components.XMLNFeUtils.getConteudoArq(emp.PastaXmlEnviado + "\\" + NFe.Components.PastaEnviados.Denegados.ToString() + "\\" + DiretorioSalvarComo + "\\" + idArq + "-den.xml", Encoding.UTF8);
                                         }
@@ -347,9 +347,9 @@ namespace SyraRio
                     return true;
                 }
             }
-            catch (Exception ty)
+            catch (Exception e)
             {
-                gravaLogs("precessaXMLNFeSincrono() -> " + ty.Message);
+                gravaLogs("precessaXMLNFeSincrono() -> " + e.Message);
             }
             return false;
         }
