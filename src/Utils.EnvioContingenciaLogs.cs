@@ -302,7 +302,6 @@ namespace SyraRio
             catch (StackOverflowException ex)
             {
                 gravaLogs("carregaXmlNfe() -> " + ex.Message);
-                string Message = ex.Message;
                 GC.Collect();
                 try
                 {
@@ -315,7 +314,6 @@ namespace SyraRio
             catch (LockRecursionException ex)
             {
                 gravaLogs("carregaXmlNfe() -> " + ex.Message);
-                string Message = ex.Message;
                 GC.Collect();
                 try
                 {
@@ -328,7 +326,6 @@ namespace SyraRio
             catch (Exception exs)
             {
                 gravaLogs("carregaXmlNfe() -> " + exs.Message);
-                string Message = exs.Message;
                 GC.Collect();
                 try
                 {
@@ -545,7 +542,6 @@ namespace SyraRio
             catch (StackOverflowException ex)
             {
                 gravaLogs("carregaXMLSEMASSINATURA() -> " + ex.Message);
-                string Message = ex.Message;
                 GC.Collect();
                 try
                 {
@@ -558,7 +554,6 @@ namespace SyraRio
             catch (LockRecursionException ex)
             {
                 gravaLogs("carregaXMLSEMASSINATURA() -> " + ex.Message);
-                string Message = ex.Message;
                 GC.Collect();
                 try
                 {
@@ -571,7 +566,6 @@ namespace SyraRio
             catch (Exception exs)
             {
                 gravaLogs("carregaXMLSEMASSINATURA() -> " + exs.Message);
-                string Message = exs.Message;
                 GC.Collect();
                 try
                 {
@@ -724,7 +718,6 @@ namespace SyraRio
                         XmlDocument oXmldoc = new XmlDocument();
                         oXmldoc.Load(fileInfoFrom.FullName);
 
-                        XmlDocument teste = new XmlDocument();
                         Configuracao configuracao = new Configuracao();
                         configuracao.TipoEmissao = TipoEmissao.Normal;
                         configuracao.CertificadoDigital = Empresas.Configuracoes[empresa].X509Certificado;
@@ -742,10 +735,9 @@ namespace SyraRio
                         configuracao.CSC = Empresas.Configuracoes[empresa].TokenCSC;
                         configuracao.CSCIDToken = Convert.ToInt32(String.IsNullOrWhiteSpace(Empresas.Configuracoes[empresa].IdentificadorCSC) ? "0" : Empresas.Configuracoes[empresa].IdentificadorCSC);
                         oXmldoc = new Unimake.Business.DFe.Servicos.NFCe.Autorizacao(enviNFe, configuracao).ConteudoXMLAssinado;
-                        teste = oXmldoc;
 
                         StreamWriter escrever_arquivo = File.CreateText(fileInfoFrom.FullName);
-                        escrever_arquivo.Write(teste.OuterXml);
+                        escrever_arquivo.Write(oXmldoc.OuterXml);
                         escrever_arquivo.Close();
                     }
 
@@ -765,7 +757,6 @@ namespace SyraRio
             catch (StackOverflowException ex)
             {
                 gravaLogs("VerificaXMLContigencia() -> " + ex.Message);
-                string Message = ex.Message;
                 GC.Collect();
                 try
                 {
@@ -778,7 +769,6 @@ namespace SyraRio
             catch (LockRecursionException ex)
             {
                 gravaLogs("VerificaXMLContigencia() -> " + ex.Message);
-                string Message = ex.Message;
                 GC.Collect();
                 try
                 {
@@ -791,7 +781,6 @@ namespace SyraRio
             catch (Exception exs)
             {
                 gravaLogs("VerificaXMLContigencia() -> " + exs.Message);
-                string Message = exs.Message;
                 GC.Collect();
                 try
                 {
