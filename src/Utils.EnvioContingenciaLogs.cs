@@ -152,7 +152,7 @@ namespace SyraRio
                                         {
                                             if (apagarXmlServidor(dadosArqXml.nomeArq))
                                             {
-                                                enviaStatusConsultaNFeDest(2, "", "");
+                                                enviaStatusConsultaNFeDest((int)tpStatusReenvio.Resposta, "", "");
                                             }
 
                                             isLimpaPasta = true;

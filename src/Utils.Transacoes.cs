@@ -473,42 +473,42 @@ namespace SyraRio
 
                 switch (opcao)
                 {
-                    case 1:
+                    case (int)tpStatusReenvio.CCE:
                         dadosNFe.situacao = "97";
                         dadosNFe.motivo = "Reenvio de CC-e.";
                         break;
-                    case 2:
+                    case (int)tpStatusReenvio.Cancelamento:
                         dadosNFe.situacao = "98";
                         dadosNFe.motivo = "Reenvio de Cancelamento.";
                         break;
-                    case 3:
+                    case (int)tpStatusReenvio.Inutilizacao:
                         dadosNFe.situacao = "99";
                         dadosNFe.motivo = "Reenvio de Inutilização.";
                         break;
-                    case 4:
+                    case (int)tpStatusReenvio.Manifestacao:
                         dadosNFe.situacao = "105";
                         dadosNFe.motivo = "Reenvio de Manifesto do Destinatário.";
                         break;
-                    case 5:
+                    case (int)tpStatusReenvio.DownloadNFe:
                         dadosNFe.situacao = "106";
                         dadosNFe.motivo = "Reenvio de Requisição de XML.";
                         break;
-                    case 6:
+                    case (int)tpStatusReenvio.DistribuicaoDFe:
                         dadosNFe.chaveAcesso = "";
                         dadosNFe.situacao = "104";
                         dadosNFe.motivo = "Reenvio de Consulta de NF-e.";
                         break;
-                    case 7:
+                    case (int)tpStatusReenvio.MDFe:
                         dadosNFe.chaveAcesso = "";
                         dadosNFe.situacao = "107";
                         dadosNFe.motivo = "Reenvio de Consulta de MDF-e.";
                         break;
-                    case 8:
+                    case (int)tpStatusReenvio.MDFeNaoEncerrado:
                         dadosNFe.chaveAcesso = "";
                         dadosNFe.situacao = "108";
                         dadosNFe.motivo = "Reenvio de Consulta de MDFe não encerrados.";
                         break;
-                    case 9:
+                    case (int)tpStatusReenvio.EventoMDFe:
                         dadosNFe.chaveAcesso = "";
                         dadosNFe.situacao = "109";
                         dadosNFe.motivo = "Reenvio de nova Consulta de Evento MDFe.";
