@@ -25,10 +25,10 @@ namespace SyraRio
             dadosNFe.descricaoCompleta = motivo;
             dadosNFe.idEmpresa = getOpcoesLocais().empresa;
             dadosNFe.xml = "";
-            var x = new XmlTransacaoManager();
-            x.open("DadosNFe");
-            x.addDadosNFe(dadosNFe);
-            x.close();
+            var xmlTransacaoManager = new XmlTransacaoManager();
+            xmlTransacaoManager.open("DadosNFe");
+            xmlTransacaoManager.addDadosNFe(dadosNFe);
+            xmlTransacaoManager.close();
         }
 
         #endregion
@@ -42,10 +42,10 @@ namespace SyraRio
             dadosConfirmaNFe.chaveAcesso = trataChaveAcessoXml(chaveAcesso);
             dadosConfirmaNFe.idEmpresa = getOpcoesLocais().empresa;
 
-            var x = new XmlTransacaoManager();
-            x.open("DadosConfirmaNFe");
-            x.addDadosConfirmaNFe(dadosConfirmaNFe);
-            x.close();
+            var xmlTransacaoManager = new XmlTransacaoManager();
+            xmlTransacaoManager.open("DadosConfirmaNFe");
+            xmlTransacaoManager.addDadosConfirmaNFe(dadosConfirmaNFe);
+            xmlTransacaoManager.close();
         }
 
         #endregion
@@ -78,10 +78,10 @@ namespace SyraRio
             dadosNFe.idEmpresa = getOpcoesLocais().empresa;
             dadosNFe.xml = xml;
 
-            var x = new XmlTransacaoManager();
-            x.open("DadosNFe");
-            x.addDadosNFe(dadosNFe);
-            x.close();
+            var xmlTransacaoManager = new XmlTransacaoManager();
+            xmlTransacaoManager.open("DadosNFe");
+            xmlTransacaoManager.addDadosNFe(dadosNFe);
+            xmlTransacaoManager.close();
         }
 
         public static void ErroProcessandoDownNFe(string chaveAcesso, string motivo, string motivo_principal)
@@ -105,10 +105,10 @@ namespace SyraRio
             dadosNFe.descricaoCompleta = motivo;
             dadosNFe.idEmpresa = getOpcoesLocais().empresa;
             dadosNFe.xml = "";
-            var x = new XmlTransacaoManager();
-            x.open("DadosNFe");
-            x.addDadosNFe(dadosNFe);
-            x.close();
+            var xmlTransacaoManager = new XmlTransacaoManager();
+            xmlTransacaoManager.open("DadosNFe");
+            xmlTransacaoManager.addDadosNFe(dadosNFe);
+            xmlTransacaoManager.close();
         }
 
         #endregion
@@ -134,10 +134,10 @@ namespace SyraRio
             dadosNFe.idEmpresa = getOpcoesLocais().empresa;
             dadosNFe.xml = xml;
 
-            var x = new XmlTransacaoManager();
-            x.open("DadosNFe");
-            x.addDadosNFe(dadosNFe);
-            x.close();
+            var xmlTransacaoManager = new XmlTransacaoManager();
+            xmlTransacaoManager.open("DadosNFe");
+            xmlTransacaoManager.addDadosNFe(dadosNFe);
+            xmlTransacaoManager.close();
         }
 
 
@@ -375,9 +375,9 @@ namespace SyraRio
         {
             try
             {
-                var listang = Regex.Split(idArq, "-");
-                var numLote = listang[1];
-                var chave = listang[0];
+                var partes = Regex.Split(idArq, "-");
+                var numLote = partes[1];
+                var chave = partes[0];
 
                 if (new FileInfo(emp.PastaXmlRetorno + "\\" + numLote + "-dist-dfe.xml").Exists)
                 {
@@ -684,11 +684,11 @@ namespace SyraRio
 
                     if(dadosInfoXMLR.EventCStat != null && !dadosInfoXMLR.EventCStat.Equals("")) {
 
-                        var cStat2 = dadosInfoXMLR.EventCStat;
-                        var xMotivo2 = dadosInfoXMLR.EventXMotivo;
-                        var xml2 = ""; //Não tratar pra não pegar o lixo retornado para o CDATA
+                        var cStat = dadosInfoXMLR.EventCStat;
+                        var xMotivo = dadosInfoXMLR.EventXMotivo;
+                        var xml = ""; //Não tratar pra não pegar o lixo retornado para o CDATA
                         
-                        ProcessaResultadoManif(idArqManif,cStat2,xMotivo2,xml2);
+                        ProcessaResultadoManif(idArqManif,cStat,xMotivo,xml);
                         apagarXml(@".\CalteNor//" + getCNPJ() + "//XmlPendente", idArqManif + @"-env-manif.xml");
                         apagarXml(emp.PastaXmlRetorno, idArqManif + @"-ret-env-manif.xml");
 

@@ -366,7 +366,7 @@ namespace SyraRio
                     {
                         statusUpdt = "16";
                         erroRetDp = "Xml de Cancelamento Aprovado";
-                        string processado2 = emp.PastaXmlEnviado + "\\" + PastaEnviados.Autorizados.ToString() + "\\" + emp.DiretorioSalvarComo.ToString(DateTime.Now);
+                        string pastaAutorizados = emp.PastaXmlEnviado + "\\" + PastaEnviados.Autorizados.ToString() + "\\" + emp.DiretorioSalvarComo.ToString(DateTime.Now);
 
                         //Verifica se existe o nseqEvento carregado
                         if (diSit.nSeqEvento.Equals(""))
@@ -374,7 +374,7 @@ namespace SyraRio
                             diSit.nSeqEvento = "0";
                         }
 
-                        processado = XMLNFeUtils.getConteudoArq(processado2 + "\\" + idNota + "_" + diSit.tpEvento + "_" + getZeroFillString(int.Parse(diSit.nSeqEvento), 2) + "-procEventoNFe.xml", System.Text.Encoding.UTF8);
+                        processado = XMLNFeUtils.getConteudoArq(pastaAutorizados + "\\" + idNota + "_" + diSit.tpEvento + "_" + getZeroFillString(int.Parse(diSit.nSeqEvento), 2) + "-procEventoNFe.xml", System.Text.Encoding.UTF8);
                         //CASO NÃO TENHA SIDO ENCONTRADO NO CAMINHO MENSAL, BUSCA NA ÚLTIMA PASTA GERADA
                         if (processado.Equals(""))
                         {
@@ -476,18 +476,18 @@ namespace SyraRio
                 }
 
                 //Caso aja XML's mas sem o paramentro Key _(1)-(9)
-                string idNota2 = Regex.Replace(idNota, @"[0-9]{6}$", ""); //Substitui os 6 ultimos dig. por "";
+                string prefixoChave = Regex.Replace(idNota, @"[0-9]{6}$", ""); //Substitui os 6 ultimos dig. por "";
                 List<string> fileList = listNomeArq(emp.PastaXmlRetorno);
-                string idNota3 = "";
+                string idNotaArq = "";
 
                 foreach (string item in fileList)
                 {
-                    idNota3 = Regex.Replace(item, @"[^0-9]", ""); //Substitui todos que não sejam numericos por "";
+                    idNotaArq = Regex.Replace(item, @"[^0-9]", ""); //Substitui todos que não sejam numericos por "";
                     //Valida se a chave da Nota é igual a do arquivo -sit.xml mesmo não tendo o key no nome do arquivo
-                    if (idNota3.Length >= 38 && idNota3.Substring(0, 38).Equals(idNota2) && new FileInfo(emp.PastaXmlRetorno + "\\" + idNota3 + "-sit.xml").Exists)
+                    if (idNotaArq.Length >= 38 && idNotaArq.Substring(0, 38).Equals(prefixoChave) && new FileInfo(emp.PastaXmlRetorno + "\\" + idNotaArq + "-sit.xml").Exists)
                     {
                         //Pegando o retorno do XML - Gravando os dados de retorno
-                        DadosInfoProcRec diSit = NFe.Components.XMLNFeUtils.retornaDadosSitNFe(emp.PastaXmlRetorno + "\\" + idNota3 + "-sit.xml");
+                        DadosInfoProcRec diSit = NFe.Components.XMLNFeUtils.retornaDadosSitNFe(emp.PastaXmlRetorno + "\\" + idNotaArq + "-sit.xml");
                         string statusUpdt = "0";
                         string erroRetDp = "";
                         string erroRetMDFe = "";
@@ -497,13 +497,13 @@ namespace SyraRio
                         {
                             statusUpdt = "13";
                             erroRetDp = "XML de NF-e Aprovado";
-                            processado = XMLNFeUtils.getConteudoArq(emp.PastaXmlEnviado + "\\" + PastaEnviados.Autorizados.ToString() + "\\" + emp.DiretorioSalvarComo.ToString(DateTime.Now) + "\\" + idNota3 + "-procNFe.xml", System.Text.Encoding.UTF8);
+                            processado = XMLNFeUtils.getConteudoArq(emp.PastaXmlEnviado + "\\" + PastaEnviados.Autorizados.ToString() + "\\" + emp.DiretorioSalvarComo.ToString(DateTime.Now) + "\\" + idNotaArq + "-procNFe.xml", System.Text.Encoding.UTF8);
                         }
                         else if (diSit.cStat.Equals("110") || diSit.cStat.Equals("205"))
                         {
                             statusUpdt = "62";
                             erroRetDp = "XML de NF-e Denegado";
-                            processado = XMLNFeUtils.getConteudoArq(emp.PastaXmlEnviado + "\\" + PastaEnviados.Denegados.ToString() + "\\" + emp.DiretorioSalvarComo.ToString(DateTime.Now) + "\\" + idNota3 + "-den.xml", System.Text.Encoding.UTF8);
+                            processado = XMLNFeUtils.getConteudoArq(emp.PastaXmlEnviado + "\\" + PastaEnviados.Denegados.ToString() + "\\" + emp.DiretorioSalvarComo.ToString(DateTime.Now) + "\\" + idNotaArq + "-den.xml", System.Text.Encoding.UTF8);
                         }
                         else if (diSit.cStat.Equals("217"))
                         {
@@ -516,13 +516,13 @@ namespace SyraRio
                             statusUpdt = "16";
                             erroRetDp = "Xml de Cancelamento Aprovado";
 
-                            string processado2 = emp.PastaXmlEnviado + "\\" + PastaEnviados.Autorizados.ToString() + "\\" + emp.DiretorioSalvarComo.ToString(DateTime.Now);
+                            string pastaAutorizados = emp.PastaXmlEnviado + "\\" + PastaEnviados.Autorizados.ToString() + "\\" + emp.DiretorioSalvarComo.ToString(DateTime.Now);
                             //Verifica se existe o nseqEvento carregado
                             if (diSit.nSeqEvento.Equals(""))
                             {
                                 diSit.nSeqEvento = "0";
                             }
-                            processado = XMLNFeUtils.getConteudoArq(processado2 + "\\" + idNota + "_" + diSit.tpEvento + "_" + getZeroFillString(int.Parse(diSit.nSeqEvento), 2) + "-procEventoNFe.xml", System.Text.Encoding.UTF8);
+                            processado = XMLNFeUtils.getConteudoArq(pastaAutorizados + "\\" + idNota + "_" + diSit.tpEvento + "_" + getZeroFillString(int.Parse(diSit.nSeqEvento), 2) + "-procEventoNFe.xml", System.Text.Encoding.UTF8);
                         }
                         else if (diSit.cStat.Equals("102"))
                         {
@@ -545,11 +545,11 @@ namespace SyraRio
                         //Cancel -env-canc.xml
                         if (tipoArq.Equals("-nfe.xml"))
                         {
-                            ProcessaResultadoNFe(idNota3, statusUpdt, erroRetDp, diSit.InfCStat, diSit.InfXMotivo, diSit.nProt, erroRetMDFe, processado, diSit.digVal);
+                            ProcessaResultadoNFe(idNotaArq, statusUpdt, erroRetDp, diSit.InfCStat, diSit.InfXMotivo, diSit.nProt, erroRetMDFe, processado, diSit.digVal);
                         }
                         else
                         {
-                            ProcessaResultadoCancelamentoNFe(idNota3, diSit.InfCStat, diSit.InfXMotivo, diSit.nProt, processado);
+                            ProcessaResultadoCancelamentoNFe(idNotaArq, diSit.InfCStat, diSit.InfXMotivo, diSit.nProt, processado);
                         }
 
                         if (diSit.cStat.Equals("217") && emp.tpEmis == 1) //Nota em modo de contingência não poderia estar variando o status desta maneira.
@@ -560,7 +560,7 @@ namespace SyraRio
                         {
                             apagarXml(".\\CalteNor//" + getCNPJ() + "//XmlPendente", idNota + tipoArq);
                         }
-                        apagarXml(emp.PastaXmlRetorno, idNota3 + "-sit.xml");
+                        apagarXml(emp.PastaXmlRetorno, idNotaArq + "-sit.xml");
                         return true;
                     }
                 }

@@ -264,10 +264,9 @@ namespace SyraRio
                     }
                     try
                     {
-                        int x = 1;
                         for (int i = 0; i < 05; i++)
                         {
-                            Thread.Sleep(5000 * x);
+                            Thread.Sleep(5000);
                             if (existeXmlNfeMdfeProcessando || existeXmlSemAssinaturaProcessando)
                                 break;
                         }

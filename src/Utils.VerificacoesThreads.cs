@@ -188,9 +188,9 @@ namespace SyraRio {
                     var pegaChaveSit = Regex.Replace(idNota, "[0-9]{6}$", "");
                     var nomesArq = listNomeArq((emp.PastaXmlRetorno));
                     var chaveAnt = "";
-                    foreach (var nomeArq1 in nomesArq)
+                    foreach (var nomeArq in nomesArq)
                     {
-                        chaveAnt = Regex.Replace(nomeArq1, "[^0-9]", "");
+                        chaveAnt = Regex.Replace(nomeArq, "[^0-9]", "");
                         if (chaveAnt.Length >= 38 && chaveAnt.Substring(0, 38).Equals(pegaChaveSit) && new FileInfo(emp.PastaXmlRetorno + "\\" + chaveAnt + "-sit.xml").Exists)
                         {
                             DadosInfoProcRec retDados = XMLNFeUtils.retornaDadosSitMDFe(emp.PastaXmlRetorno + "\\" + chaveAnt + "-sit.xml");
