@@ -146,9 +146,9 @@ namespace SyraRio
                                 if (regExDestinadas.IsMatch(dadosArqXml.nomeArq))
                                 {
                                     List<string> listaXmlNaPastaTemp = listNomeArq(".\\CalteNor//" + getCNPJ() + "//XmlPendente");
-                                    foreach (string atualizaXmlMdfe in listaXmlNaPastaTemp)
+                                    foreach (string nomeArqPend in listaXmlNaPastaTemp)
                                     {
-                                        if (regExDestinadas.IsMatch(atualizaXmlMdfe))
+                                        if (regExDestinadas.IsMatch(nomeArqPend))
                                         {
                                             if (apagarXmlServidor(dadosArqXml.nomeArq))
                                             {
@@ -243,8 +243,8 @@ namespace SyraRio
                             {
                                 try
                                 {
-                                    List<dadosXmlNfe> listaXmlMDFe = preencheListXmlNfe(GetXmlsNfe());
-                                    foreach (dadosXmlNfe dadosArqXml in listaXmlMDFe)
+                                    List<dadosXmlNfe> listaXmlNfe = preencheListXmlNfe(GetXmlsNfe());
+                                    foreach (dadosXmlNfe dadosArqXml in listaXmlNfe)
                                     {
                                         if (new Regex("limpa.xml").IsMatch(dadosArqXml.nomeArq))
                                         {
@@ -911,22 +911,22 @@ namespace SyraRio
         {
             try
             {
-                string arq_erros = ".\\CalteNor//conexao.gat";
-                if (!File.Exists(arq_erros))
+                string arqConexao = ".\\CalteNor//conexao.gat";
+                if (!File.Exists(arqConexao))
                 {
-                    File.Create(arq_erros).Close();
+                    File.Create(arqConexao).Close();
                     apagaLogs();
                 }
 
-                TextWriter arquivoErros = File.AppendText(arq_erros);
-                arquivoErros.WriteLine(opcoes.enderecoServidor);
-                arquivoErros.WriteLine(opcoes.usuario);
-                arquivoErros.WriteLine(opcoes.senha);
-                arquivoErros.WriteLine(opcoes.empresa);
-                arquivoErros.WriteLine(opcoes.timeBuscaXml);
-                arquivoErros.WriteLine(opcoes.timeEnviaXml);
+                TextWriter arquivoConexao = File.AppendText(arqConexao);
+                arquivoConexao.WriteLine(opcoes.enderecoServidor);
+                arquivoConexao.WriteLine(opcoes.usuario);
+                arquivoConexao.WriteLine(opcoes.senha);
+                arquivoConexao.WriteLine(opcoes.empresa);
+                arquivoConexao.WriteLine(opcoes.timeBuscaXml);
+                arquivoConexao.WriteLine(opcoes.timeEnviaXml);
 
-                arquivoErros.Close();
+                arquivoConexao.Close();
             }
             catch (Exception ex) { return false; }
 

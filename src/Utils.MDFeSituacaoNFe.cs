@@ -311,7 +311,7 @@ namespace SyraRio
                     DadosInfoProcRec diSit = NFe.Components.XMLNFeUtils.retornaDadosSitNFe(emp.PastaXmlRetorno + "\\" + idNota + "-sit.xml");
                     string statusUpdt = "0";
                     string erroRetDp = "";
-                    string erroRetMDFe = "";
+                    string descricaoCompleta = "";
                     string processado = "";
 
                     if (diSit.cStat.Equals("100") || diSit.cStat.Equals("150"))
@@ -360,7 +360,7 @@ namespace SyraRio
                     {
                         statusUpdt = "14";
                         erroRetDp = "Nota não consta na SEFAZ. Reenviando...";
-                        erroRetMDFe = "Aguarde o processamento da Nota, pois a mesma consta na Sefaz Estadual, mas não na Sefaz Nacional. Caso necessite verificar sua situação urgente, consulte a Chave de Acesso da Nota na Sefaz do seu Estado.";
+                        descricaoCompleta = "Aguarde o processamento da Nota, pois a mesma consta na Sefaz Estadual, mas não na Sefaz Nacional. Caso necessite verificar sua situação urgente, consulte a Chave de Acesso da Nota na Sefaz do seu Estado.";
                     }
                     else if (diSit.cStat.Equals("101")) //Cancelada
                     {
@@ -414,7 +414,7 @@ namespace SyraRio
                     //Cancel -env-canc.xml
                     if (tipoArq.Equals("-nfe.xml"))
                     {
-                        ProcessaResultadoNFe(idNota, statusUpdt, erroRetDp, diSit.InfCStat, diSit.InfXMotivo, diSit.nProt, erroRetMDFe, processado, diSit.digVal);
+                        ProcessaResultadoNFe(idNota, statusUpdt, erroRetDp, diSit.InfCStat, diSit.InfXMotivo, diSit.nProt, descricaoCompleta, processado, diSit.digVal);
                     }
                     else
                     {
@@ -448,7 +448,7 @@ namespace SyraRio
                         }
                         else if (arqEnv.Exists)
                         {
-                            ProcessaResultadoNFe(idNota, statusUpdt, erroRetDp, diSit.InfCStat, diSit.InfXMotivo, diSit.nProt, erroRetMDFe, processado, diSit.digVal);
+                            ProcessaResultadoNFe(idNota, statusUpdt, erroRetDp, diSit.InfCStat, diSit.InfXMotivo, diSit.nProt, descricaoCompleta, processado, diSit.digVal);
                         }
                         else
                         {
@@ -490,7 +490,7 @@ namespace SyraRio
                         DadosInfoProcRec diSit = NFe.Components.XMLNFeUtils.retornaDadosSitNFe(emp.PastaXmlRetorno + "\\" + idNotaArq + "-sit.xml");
                         string statusUpdt = "0";
                         string erroRetDp = "";
-                        string erroRetMDFe = "";
+                        string descricaoCompleta = "";
                         string processado = "";
 
                         if (diSit.cStat.Equals("100"))
@@ -509,7 +509,7 @@ namespace SyraRio
                         {
                             statusUpdt = "96";
                             erroRetDp = "Nota não consta na SEFAZ. Reenviando...";
-                            erroRetMDFe = "Aguarde o processamento da Nota, pois a mesma consta na Sefaz Estadual, mas não na Sefaz Nacional. Caso necessite verificar sua situação urgente, consulte a Chave de Acesso da Nota na Sefaz do seu Estado.";
+                            descricaoCompleta = "Aguarde o processamento da Nota, pois a mesma consta na Sefaz Estadual, mas não na Sefaz Nacional. Caso necessite verificar sua situação urgente, consulte a Chave de Acesso da Nota na Sefaz do seu Estado.";
                         }
                         else if (diSit.cStat.Equals("101")) //Cancelada
                         {
@@ -545,7 +545,7 @@ namespace SyraRio
                         //Cancel -env-canc.xml
                         if (tipoArq.Equals("-nfe.xml"))
                         {
-                            ProcessaResultadoNFe(idNotaArq, statusUpdt, erroRetDp, diSit.InfCStat, diSit.InfXMotivo, diSit.nProt, erroRetMDFe, processado, diSit.digVal);
+                            ProcessaResultadoNFe(idNotaArq, statusUpdt, erroRetDp, diSit.InfCStat, diSit.InfXMotivo, diSit.nProt, descricaoCompleta, processado, diSit.digVal);
                         }
                         else
                         {
